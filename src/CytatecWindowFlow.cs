@@ -181,7 +181,7 @@ internal static class CytatecWindowFlow
                 else if (offer.Blocked == ScoutOutcome.AlreadyScouting)
                 {
                     // Already being scouted, so it costs nothing.
-                    read.Players[i] = read.Players[i].WithPrice(0, costly: false, alreadyInProgress: true);
+                    read.Players[i] = read.Players[i].WithPrice(0, costly: false, scouting: true);
                 }
                 // An empty sentence leaves it null, so a later row can still set it.
                 priceSentence ??= string.IsNullOrEmpty(offer.CostSentence) ? null : offer.CostSentence;
@@ -330,36 +330,36 @@ internal static class CytatecWindowFlow
                 : shortlists.Contains(Settings.CytatecShortlist)
                     ? Settings.CytatecShortlist
                     : shortlists[0];
-        // Read at draw time. Every toggle redraws, so onAllOrNone always gets the current value.
+        // Read at draw time. Every toggle redraws, so allOrNone always gets the current value.
         var skip = Settings.CytatecSkipCostly;
         EasyTalkWindow.CytatecChoices choices = new(
             shortlistOn: Settings.CytatecShortlistOn,
             shortlists: shortlists,
-            shownName: shownName,
+            shortlist: shownName,
             durations: durations,
-            shownDuration: ChosenDuration().Code,
+            duration: ChosenDuration().Code,
             skipCostly: skip,
             pricesRead: pricesRead,
             money: amount => CytatecRules.Money(amount, priceSentence),
-            onShortlistToggle: () =>
+            flipShortlist: () =>
             {
                 Settings.CytatecShortlistOn = !Settings.CytatecShortlistOn;
                 Show(texts);
             },
-            onShortlistChosen: name =>
+            pickShortlist: name =>
             {
                 // Picking a list or a duration also switches the shortlist on.
                 Settings.CytatecShortlist = name;
                 Settings.CytatecShortlistOn = true;
                 Show(texts);
             },
-            onDurationChosen: code =>
+            pickDuration: code =>
             {
                 Settings.CytatecShortlistDuration = code;
                 Settings.CytatecShortlistOn = true;
                 Show(texts);
             },
-            onSkipToggle: () =>
+            flipSkip: () =>
             {
                 Settings.CytatecSkipCostly = !Settings.CytatecSkipCostly;
                 // Drop the ticks the new choice no longer allows.
@@ -376,7 +376,7 @@ internal static class CytatecWindowFlow
             texts,
             reading!,
             ticked,
-            onTick: uid =>
+            toggle: uid =>
             {
                 // Remove fails when the uid is absent, which makes this a toggle.
                 if (!ticked.Remove(uid))
@@ -385,7 +385,7 @@ internal static class CytatecWindowFlow
                 }
                 Show(texts);
             },
-            onAllOrNone: () =>
+            allOrNone: () =>
             {
                 // Ticks all, or none, of the rows that can be ticked.
                 var all = CytatecRules.AllOrNone(ticked, reading!.Players, skip);
@@ -393,10 +393,10 @@ internal static class CytatecWindowFlow
                 ticked.UnionWith(all);
                 Show(texts);
             },
-            onBack: () => Show(texts),
+            redraw: () => Show(texts),
             scout: chosen => Scout(texts, chosen),
-            makeList: () => ListAll(texts),
-            info: choices);
+            listAll: () => ListAll(texts),
+            choices: choices);
     }
 
     /// <summary>

@@ -338,12 +338,12 @@ static partial class EasyTalkWindow
         Grow(conversation);
         VisualElement count = Row(); count.style.alignItems = Align.FlexEnd;
         // The one-based number of the talk in progress: with 3 done of 10 it shows 4.
-        Line(count, 5, Text((done + 1).ToString(), 22, Fm27 ? Strong : Yellow, bold: true, russo: true),
-                       Text(string.Format(t.OfTotal, total), 13, Muted, russo: true));
+        Line(count, 5, Text((done + 1).ToString(), 22, Fm27 ? Strong : Yellow, bold: true, heading: true),
+                       Text(string.Format(t.OfTotal, total), 13, Muted, heading: true));
         Line(heading, 8, conversation, count);
         now.Add(heading);
         VisualElement person = Column(); Grow(person);
-        Label name = Ellipsis(Text(current.Name, RowHeight, Strong, bold: true, russo: true));
+        Label name = Ellipsis(Text(current.Name, RowHeight, Strong, bold: true, heading: true));
         VisualElement facts = Row();
         facts.style.alignItems = Align.Center;
         facts.style.marginTop = 4;

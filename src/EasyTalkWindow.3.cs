@@ -32,7 +32,7 @@ namespace EasyTrainingTalks
             results.style.flexShrink = 0;
 
             var figures = TalkOrder.Select(kind => Figure(
-                done.Count(o => o.Kind == kind), t.Section(kind), TalkRules.IsPraise(kind) ? Mark.Praise : Mark.Criticism)).ToList();
+                done.Count(o => o.Kind == kind), t.Section(kind), TalkRules.IsPraise(kind) ? Mark.Up : Mark.Down)).ToList();
             figures.Add(Figure(notDone.Count, t.NotDone, Mark.Cross));
             if (stopped.Count > 0) figures.Add(Figure(stopped.Count, t.NotStarted, Mark.None));
             results.Add(Figures(32, figures.ToArray()));
@@ -142,7 +142,7 @@ namespace EasyTrainingTalks
             // Only with several clubs and one selected is the ruler limited to that club's
             // players. Otherwise every player given is shown.
             var scoped = teams.Count > 1 && selected != null;
-            var roster = scoped ? players.Where(p => p.Team.Uid == selected.Uid).ToList() : players;
+            var roster = scoped ? players.Where(p => p.Team.Type == selected.Type).ToList() : players;
             // The pattern drops both unrated players (null) and ratings of zero or less, so only
             // these get discs and band counts.
             var rated = roster.Where(p => p.Rating is > 0).OrderBy(p => p.Rating!.Value).ToList();
@@ -164,12 +164,12 @@ namespace EasyTrainingTalks
                     // not.
                     if (draftTeams is ICollection<long> chosen)
                     {
-                        if (id == null) { chosen.Clear(); foreach (var team in clubTeams) chosen.Add(team.Uid); }
+                        if (id == null) { chosen.Clear(); foreach (var team in clubTeams) chosen.Add(team.Type); }
                         else if (! chosen.Remove(id.Value)) chosen.Add(id.Value);
                     }
 
-                    // Every change redraws by calling this method again with the same draft, which
-                    // is where the edits accumulate.
+                    // Every change redraws by calling this method again with the draft as it now
+                    // is, which is where the edits accumulate.
                     ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel);
                 }, null);
                 chips.style.marginTop = 6;
@@ -192,8 +192,8 @@ namespace EasyTrainingTalks
             title.style.alignItems = Align.Center;
             var heading = CardTitle(t.SplitCard);
             Grow(heading);
-            // This counts every player in scope whose talk has input, including unrated ones.
-            var inScope = roster.Count(p => p.Talk.HasInput);
+            // This counts the talks the cutoffs shown give the players in scope.
+            var inScope = roster.Count(p => TalkRules.IsTalk(TalkRules.Decide(p, current)));
             Line(title, 8, heading,
                 NoWrap(Text(string.Format(t.WithTheseCutoffs, t.Talks(inScope)), SmallText, Labels)));
             ratings.Add(title);
@@ -224,7 +224,7 @@ namespace EasyTrainingTalks
                     {
                         // Clearing a club's own cutoffs makes it follow the main club's cutoffs
                         // again.
-                        draft.Clear(selected!);
+                        draft = draft.With(selected, null);
                         ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel);
                     }, true, null));
                 else if (! selected!.IsMain)
@@ -346,7 +346,7 @@ namespace EasyTrainingTalks
                 Switch(byRating, () =>
                 {
                     // The switch flips the value currently shown, then redraws.
-                    draft.ByRating = ! byRating;
+                    draft = draft.With(selected, current with { RatingTalks = ! byRating });
                     ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel);
                 }));
             rating.Add(ratingRow);
@@ -361,13 +361,13 @@ namespace EasyTrainingTalks
             // null action.
             var praiseStep = SettingRow(true, t.PraiseFromLabel, t.RatingUnit,
                 t.Rating(praiseFrom),
-                byRating && praiseDown > criticiseUpTo + 0.001 ? (Action) (() => { draft.PraiseFrom = praiseDown; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
-                byRating && praiseUp <= 10.001 ? (Action) (() => { draft.PraiseFrom = praiseUp; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
+                byRating && praiseDown > criticiseUpTo + 0.001 ? (Action) (() => { draft = draft.With(selected, current with { PraiseFrom = praiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
+                byRating && praiseUp <= 10.001 ? (Action) (() => { draft = draft.With(selected, current with { PraiseFrom = praiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
 
             var bandStep = SettingRow(false, t.CriticiseUpToLabel, t.RatingUnit,
                 t.Rating(criticiseUpTo),
-                byRating && criticiseDown >= 0.999 ? (Action) (() => { draft.CriticiseUpTo = criticiseDown; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
-                byRating && criticiseUp < praiseFrom - 0.001 ? (Action) (() => { draft.CriticiseUpTo = criticiseUp; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
+                byRating && criticiseDown >= 0.999 ? (Action) (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
+                byRating && criticiseUp < praiseFrom - 0.001 ? (Action) (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
 
             // The rating toggle wakes or shuts the two conversations, so the bounds sit dimmed while it is
             // off.
@@ -389,7 +389,7 @@ namespace EasyTrainingTalks
                 CardTitle(t.DevelopmentCard),
                 Switch(developing, () =>
                 {
-                    draft.Development = ! developing;
+                    draft = draft.With(selected, current with { Development = ! developing });
                     ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel);
                 }));
             development.Add(developmentRow);
@@ -400,23 +400,23 @@ namespace EasyTrainingTalks
             var zeroNote = Text(t.ZeroTurnsOff, TinyText, Muted);
             zeroNote.style.paddingLeft = 32;
 
-            // Each count steps by one between 0 and 30. The steps read the current value and write
-            // it into the draft.
+            // Each count steps by one between 0 and 30. The steps read the current value and put
+            // the new one into the draft.
             var developmentBounds = new VisualElement[]
             {
                 SettingRow(true, t.RisesLabel, t.RisesUnit, risesForPraise.ToString(),
                     developing && current.RisesForPraise > 0
-                        ? (Action) (() => { draft.RisesForPraise = current.RisesForPraise - 1; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (Action) (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null,
                     developing && current.RisesForPraise < 30
-                        ? (Action) (() => { draft.RisesForPraise = current.RisesForPraise + 1; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (Action) (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null),
                 SettingRow(false, t.FallsLabel, t.FallsUnit, fallsForCriticism.ToString(),
                     developing && current.FallsForCriticism > 0
-                        ? (Action) (() => { draft.FallsForCriticism = current.FallsForCriticism - 1; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (Action) (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null,
                     developing && current.FallsForCriticism < 30
-                        ? (Action) (() => { draft.FallsForCriticism = current.FallsForCriticism + 1; ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (Action) (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null),
                 zeroNote,
             };
@@ -441,8 +441,8 @@ namespace EasyTrainingTalks
                 Secondary(t.Cancel, cancel),
                 Primary(t.Save, () =>
                 {
-                    // The steps write into the draft directly, so save receives every change made
-                    // since the panel opened.
+                    // Each step redraws with a draft that holds its change, so save receives every
+                    // change made since the panel opened.
                     save(draft, draftTeams);
                 }));
         }

@@ -347,6 +347,74 @@ namespace EasyTrainingTalks
                    $"  last holder: {(floatingHolder == null ? "none" : Chain(floatingHolder))}";
         }
 
+        // Keeps the window under the game's floating layer, which draws the tooltips and the preview
+        // cards, so they show over the window rather than beneath it: the window goes into the
+        // layer's own parent, before the layer. Only a window built for it moves, and only when the
+        // layer shares its panel.
+        internal static void KeepUnderTooltips()
+        {
+            if (!keepUnderTooltips || backdrop?.panel == null) return;
+            try
+            {
+                // The game's static first, then the layer beside the screen's ancestors, then the one
+                // last noted.
+                var layer = FloatingRoot() ?? LayerByName(windowOver) ?? NotedLayer();
+                var holder = layer?.hierarchy.parent;
+                string placement;
+                if (holder == null || layer.panel != backdrop.panel)
+                {
+                    placement = "no floating layer in the window's panel, the window stays on top";
+                }
+                else if (windowOver != null && Holds(layer, windowOver))
+                {
+                    // Under the layer the window would hide behind its own screen. Told once for each
+                    // such screen.
+                    placement = "the screen is in the floating layer, the window stays on top";
+                    if (insideNoted != windowOver.Pointer)
+                    {
+                        insideNoted = windowOver.Pointer;
+                        EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] window: screen {Chain(windowOver)} is in the floating layer");
+                    }
+                }
+                else
+                {
+                    floatingHolder = holder;
+                    // Anywhere before the layer is under it, so a window already there is not moved
+                    // again on every hover.
+                    var mine = holder.hierarchy.IndexOf(backdrop);
+                    if (mine < 0 || mine > holder.hierarchy.IndexOf(layer))
+                    {
+                        backdrop.RemoveFromHierarchy();
+                        holder.hierarchy.Insert(holder.hierarchy.IndexOf(layer), backdrop);
+                    }
+                    placement = "under the floating layer in " + Chain(holder);
+                }
+                // Logged only when the placement changes.
+                if (placement != lastPlacement)
+                {
+                    lastPlacement = placement;
+                    EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] window: {placement}");
+                }
+            }
+            catch (Exception e)
+            {
+                EasyTrainingTalksPlugin.Logger.LogWarning($"[EasyTalk] floating layer: {e.Message}");
+            }
+        }
+
+        // Notes where the game's floating layer sits while a screen that shows one is up, for the
+        // window to be kept under it when neither the game's static nor the window's screen leads
+        // to it.
+        internal static void NoteFloatingLayer()
+        {
+            var layer = FloatingRoot() ?? GameUi.Find(CytatecGame.FloatingLayerName);
+            if (layer?.hierarchy.parent != null) floatingHolder = layer.hierarchy.parent;
+        }
+
+        // The layer in the holder last noted or used, while it is still there.
+        static VisualElement NotedLayer() => floatingHolder == null ? null
+            : GameUi.Children(floatingHolder).FirstOrDefault(child => child.name == CytatecGame.FloatingLayerName);
+
         // Scales the card down to fit the screen, never up.
         static void Fit()
         {
@@ -416,7 +484,7 @@ namespace EasyTrainingTalks
         }
 
         // A plate for one section's rows, headed by its title when it has one.
-        static VisualElement Card(string title)
+        static VisualElement Card(string title = null)
         {
             var block = Column();
             block.style.backgroundColor = CardBack;

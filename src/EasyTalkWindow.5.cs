@@ -116,13 +116,13 @@ internal static partial class EasyTalkWindow {
 
     static VisualElement NameLine(
         SquadPlayer player, Color nameColor, Color positionColor, bool withPosition = true,
-        int photo = 0, bool stacked = false, string under = null, bool preview = false) {
+        int photo = 0, bool stacked = false, string under = null, bool preview = false, bool bold = false) {
         var line = Row();
         line.style.alignItems = Align.Center;
         Grow(line);
         line.style.overflow = Overflow.Hidden;
 
-        var name = Ellipsis(Text(player.Name, 12, nameColor));
+        var name = Ellipsis(Text(player.Name, 12, nameColor, bold));
         if (linkNames && openPlayer != null) {
             name.pickingMode = PickingMode.Position;
             name.RegisterCallback<PointerEnterEvent>(_ => name.style.color = LinkHover);
@@ -293,7 +293,7 @@ internal static partial class EasyTalkWindow {
     // Praise and criticism, named the way the message says it. `paddingVertical` is
     // the only difference between a tag at the edge of the player and one alone on
     // its row.
-    static VisualElement Tag(string text, bool praise, float paddingVertical) {
+    static VisualElement Tag(string text, bool praise, float paddingVertical = 1f) {
         var tag = new VisualElement { style = { flexShrink = 0 } };
         tag.style.backgroundColor = praise ? TagGreen : TagRed;
         Pad(tag, paddingVertical, 7, paddingVertical, 7);

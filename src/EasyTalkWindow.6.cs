@@ -142,7 +142,7 @@ namespace EasyTrainingTalks
         }
 
         /// A label in the game's own text classes and fonts.
-        static Label Text(string text, float size, Color color, bool bold = false, bool heading = false)
+        static Label Text(string text, float size, Color color, bool bold = false, bool heading = false, bool center = false)
         {
             // no isElided, or layout copies `name` into the text (isElided.md)
             var label = new Label(text ?? "") { pickingMode = PickingMode.Ignore };
@@ -156,6 +156,8 @@ namespace EasyTrainingTalks
             label.style.color = color;
             label.style.unityFontStyleAndWeight = bold ? FontStyle.Bold : FontStyle.Normal;
             label.style.whiteSpace = WhiteSpace.Normal;
+            // A centred text sits in the middle of its box both ways.
+            if (center) label.style.unityTextAlign = TextAnchor.MiddleCenter;
             label.style.overflow = Overflow.Visible;
             label.style.textOverflow = TextOverflow.Clip;
             label.style.marginLeft = label.style.marginRight =
@@ -237,7 +239,7 @@ namespace EasyTrainingTalks
             element.style.paddingLeft = left;
         }
 
-        static void Border(VisualElement element, Color color, float width)
+        static void Border(VisualElement element, Color color, float width = 1f)
         {
             element.style.borderTopColor = color;
             element.style.borderBottomColor = color;

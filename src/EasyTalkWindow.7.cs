@@ -376,7 +376,7 @@ namespace EasyTrainingTalks {
         static string ShortlistName(Texts t, string name) => name == "" ? t.CytatecDefaultShortlist : name;
 
         // A switch, then an optional lead, then the label; faded when there is nothing to toggle.
-        static VisualElement Labelled(bool on, System.Action toggle, string words, VisualElement lead) {
+        static VisualElement Labelled(bool on, System.Action toggle, string words, VisualElement lead = null) {
             var row = Row();
             row.style.alignItems = Align.Center;
             row.style.flexShrink = 0;

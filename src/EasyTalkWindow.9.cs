@@ -82,6 +82,12 @@ internal static partial class EasyTalkWindow
     // The order the talk kinds are listed and held in.
     private static readonly TalkKind[] TalkOrder = { TalkKind.PraiseDevelopment, TalkKind.PraiseRating, TalkKind.CriticiseRating, TalkKind.CriticiseDevelopment };
 
+    /// <summary>
+    /// A talk's place in TalkOrder, which sorts the preview's rows by section; -1, before them all, for a
+    /// kind that is not a talk.
+    /// </summary>
+    private static int SectionRank(TalkKind kind) => Array.IndexOf(TalkOrder, kind);
+
     private static List<string> textClasses = new();
 
     /// <summary>
@@ -154,7 +160,7 @@ internal static partial class EasyTalkWindow
         public readonly bool PricesRead;
         public readonly IReadOnlyList<string> Shortlists;
         public readonly string Shortlist;
-        public readonly IReadOnlyList<(long weeks, string label)> Durations;
+        public readonly IReadOnlyList<(long Id, string Name)> Durations;
         public readonly long Duration;
         /// <summary>Formats a wage figure.</summary>
         public readonly Func<long, string> Money;

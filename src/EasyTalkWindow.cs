@@ -168,12 +168,12 @@ internal static partial class EasyTalkWindow {
 	}
 
 	/** Sits while we read the squad, so reading it isn't a dead window. */
-	public static int ShowLoading(VisualElement over, Texts t, bool failed) {
+	public static int ShowLoading(VisualElement over, Texts t, bool failed = false) {
 		// If Page declines to build, nothing is added and the current page number is returned
 		// unchanged.
 		if (!Page(over, t, WideColumn, t.Title, "", Close, 0)) return pageNumber;
 		var status = Card();
-		Pad(status, 12, 12);
+		Pad(status, 12, 12, 12, 12);
 		status.style.flexDirection = FlexDirection.Row;
 		status.style.alignItems = Align.Center;
 		status.style.marginTop = TinyText;
@@ -210,10 +210,10 @@ internal static partial class EasyTalkWindow {
 		// Counts only the kinds listed in TalkOrder. This total drives the header, the confirm
 		// label and the time estimate.
 		var talking = TalkOrder.Sum(kind => plan.Count(p => p.Kind == kind));
-		var leftOutCount = plan.Count(p => leftOut.Contains(p.Player.Id));
+		var leftOutCount = plan.Count(p => leftOut.Contains(p.Player.Uid));
 		tagTeams = false;
 		linkNames = true;
-		var sources = teams.Where(team => chosen.Contains(team.Team.Id))
+		var sources = teams.Where(team => chosen.Contains(team.Team.Type))
 			.Select(team => (team.Team, cutoffs.For(team.Team))).ToList();
 		// A single set of cutoff rows is shown when every chosen team shares one setting. With no
 		// team chosen it falls back to cutoffs.Main. Mixed settings give null, and each team then
@@ -223,7 +223,7 @@ internal static partial class EasyTalkWindow {
 			: null;
 		var status2 = string.Format(t.PlayersRead, plan.Count, t.Talks(talking))
 			+ (leftOutCount > 0 ? " · " + string.Format(t.LeftOutCount, leftOutCount) : "");
-		if (!Page(over, t, ListWidth, t.Title, status2, Close, ListHeight, undo: (t.HelpTitle, t.HelpDevelopment))) return;
+		if (!Page(over, t, ListWidth, t.Title, status2, Close, ListHeight, help: (t.HelpTitle, t.HelpDevelopment))) return;
 		if (teams.Count > 1) {
 			var choose = TeamChips(t, teams, chosen, toggleTeam, t.TeamsLabel);
 			choose.style.marginTop = 8;
@@ -282,7 +282,7 @@ internal static partial class EasyTalkWindow {
 			.ThenByDescending(p => p.Item1.Rating ?? 0).ToList();
 		var table = TalkTable(t, favourite, chosen.Count > 1, leftOut,
 			toggleLeftOut, t.NoTalks,
-			held: held, onSwitch: switchKind);
+			held: held, switchKind: switchKind);
 		var grade = Card(t.CurrentCutoffs);
 		var share_ = Column();
 		share_.style.marginTop = 8;
@@ -295,11 +295,11 @@ internal static partial class EasyTalkWindow {
 					Counted(chip, chip.RisesForPraise, t.CutRising), true),
 				CutoffRow(t, t.CutCriticiseDevelopment,
 					Counted(chip, chip.FallsForCriticism, t.CutFalling), false));
-		else Stack(share_, 7, sources.Select(team => CutoffsByTeam(t, team.Team, team.Item2)));
+		else Stack(share_, 7, sources.Select(team => TeamCutoffRow(t, team.Team, team.Item2)));
 		grade.Add(share_);
 		var dots = Row();
 		Line(dots, 3, Enumerable.Range(0, 3).Select(_ => Dot(3, Hex(0xD9DEE6))));
-		var open = Secondary(t.SettingsButton, openSettings, wide: true, icon: dots);
+		var open = Secondary(t.SettingsButton, openSettings, lead: dots);
 		open.style.marginTop = TinyText;
 		open.style.marginBottom = 4;
 		grade.Add(open);

@@ -165,7 +165,7 @@ internal static class GameData
 
     /// <summary>Writes a value at a path and, when <paramref name="seconds"/> is positive,
     /// releases it again after that long.</summary>
-    public static ulong Hold(string path, TypedValue value, float seconds)
+    public static ulong Hold(string path, TypedValue value, float seconds = 0f)
     {
         var node = new SI.Bindable.Bindings.Key(NativeBindings.Set(DataSystem, path, value));
         // With seconds at 0 or below, the value stays until Release or ReleaseEarly removes it.

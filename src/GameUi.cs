@@ -26,7 +26,7 @@ internal static class GameUi
         for (var i = 0; i < hierarchy.childCount; i++) yield return hierarchy.ElementAt(i);
     }
 
-    public static IEnumerable<VisualElement> Descendants(VisualElement root)
+    public static IEnumerable<VisualElement> Descendants(this VisualElement root)
     {
         // Depth-first with an explicit stack, so deep trees cannot overflow the call stack. The
         // root comes first, and siblings come out last child first.
@@ -72,9 +72,9 @@ internal static class GameUi
         return null;
     }
 
-    public static string? TextOf(VisualElement element) => element.TryCast<TextElement>()?.text?.Trim();
+    public static string? TextOf(this VisualElement element) => element.TryCast<TextElement>()?.text?.Trim();
 
-    public static List<string> Classes(VisualElement element)
+    public static List<string> Classes(this VisualElement element)
     {
         var result = new List<string>();
         try
@@ -107,7 +107,7 @@ internal static class GameUi
     // window, overlapping the live one. display + visibility + opacity alone miss that,
     // so also require the element to occupy a painted spot on screen: a genuinely
     // rendered element has a real, non-empty rect somewhere in the game surface.
-    public static bool IsShown(VisualElement? element)
+    public static bool IsShown(this VisualElement? element)
     {
         if (element?.panel == null) return false;
         // Any ancestor that is undisplayed, hidden or below 5% opacity hides the element too.

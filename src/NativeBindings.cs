@@ -55,4 +55,49 @@ internal static partial class NativeBindings
     }
 
     public static void Forget(Il2CppObjectBase callback) => keepAlive.Remove(callback);
+
+    /// <summary>
+    /// Writes a value at a path, creating the node there, and gives that node's key for Remove.
+    /// </summary>
+    public static ulong Set(SI.Bindable.Bindings bindings, string path, SI.Core.TypedValue value) =>
+        Invoke("NativeMethodInfoPtr_Set_Public_Key_byref_ReadOnlySpan_1_Char_TypedValue_0",
+            bindings, null, path, IL2CPP.Il2CppObjectBaseToPtr(value));
+
+    // The path goes across as a span of its characters: their address and how many there are.
+    private struct CharSpan
+    {
+        public System.IntPtr Chars;
+        public int Length;
+    }
+
+    /// <summary>
+    /// Calls a binder method by its pointer field. The arguments go as IL2CPP passes them: the key the call
+    /// makes comes back through the first, then the root key when there is one, the path, no owner where the
+    /// method takes one, and last the callback or value as its object pointer.
+    /// </summary>
+    private static unsafe ulong Invoke(string field, SI.Bindable.Bindings bindings, ulong? root, string path,
+        System.IntPtr last)
+    {
+        // The method is looked up first, so a missing one throws before anything is passed.
+        var method = Method(field);
+        ulong made = 0, rootKey = root ?? 0;
+        fixed (char* chars = path ?? "")
+        {
+            var span = new CharSpan { Chars = (System.IntPtr)chars, Length = path?.Length ?? 0 };
+            var args = stackalloc System.IntPtr[5];
+            var count = 0;
+            args[count++] = (System.IntPtr)(&made);
+            if (root != null) args[count++] = (System.IntPtr)(&rootKey);
+            args[count++] = (System.IntPtr)(&span);
+            if (field.Contains("_Object_")) args[count++] = System.IntPtr.Zero;
+            args[count] = last;
+            var exception = System.IntPtr.Zero;
+            IL2CPP.il2cpp_runtime_invoke(method, IL2CPP.Il2CppObjectBaseToPtrNotNull(bindings), (void**)args, ref exception);
+            // A native exception is thrown on here with its message, and no key is given.
+            if (exception != System.IntPtr.Zero)
+                throw new InvalidOperationException(field + ": " +
+                    (IL2CPP.PointerToObject<Il2CppSystem.Exception>(exception)?.Message ?? "native exception"));
+        }
+        return made;
+    }
 }

@@ -4,7 +4,7 @@ using BepInEx.Logging;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -234,6 +234,72 @@ internal static partial class PlayerPhotos
     {
         public PlayerPhotos.Photo photo;
         public int checks, steady;
+
+        /// <summary>Looks once at the bound copy and shows what picture it has. A picture the game's UI
+        /// made is the photo itself and ends the search; any other, such as the blank face shown while
+        /// the photo loads, is looked at again until it has stayed the same for a few checks, or the
+        /// checks run out.</summary>
+        public void Check()
+        {
+            try
+            {
+                checks++;
+                // A photo taken off its panel stops looking; the next attach starts a new search.
+                if (photo.Frame?.panel == null || photo.Root == null) { photo.Looking = false; return; }
+
+                var (texture, sprite) = PictureOf(photo.Root);
+                nint found = texture != null ? texture.Pointer : sprite != null ? sprite.Pointer : 0;
+                steady = found != 0 && found == photo.Last ? steady + 1 : 0;
+                photo.Last = found;
+                if (texture != null) { photo.Shown!.image = texture; }
+                else if (sprite != null) { photo.Shown!.sprite = sprite; }
+                TellSize(texture);
+
+                if (IsGameCopy(texture) || steady >= SteadyChecks || checks >= MostChecks)
+                {
+                    photo.Looking = false;
+                    return;
+                }
+                GameData.After(CheckEvery, Check);
+            }
+            catch (System.Exception e)
+            {
+                photo.Looking = false;
+                FailOnce(e);
+            }
+        }
+    }
+
+    /// <summary>How often a search looks, how many same answers in a row end it, and how many looks
+    /// it makes at most: about six seconds.</summary>
+    const float CheckEvery = 0.2f;
+    const int SteadyChecks = 5;
+    const int MostChecks = 30;
+
+    /// <summary>Logs the size of the first picture found beside the size the copy is rendered at,
+    /// once.</summary>
+    static void TellSize(Texture? texture)
+    {
+        if (toldSize || texture == null) { return; }
+        toldSize = true;
+        EasyTrainingTalksPlugin.Logger.LogInfo(
+            $"[EasyTalk] photos: pictures of {texture.width}x{texture.height}, copies rendered at {RenderSize}");
+    }
+
+    /// <summary>Whether an element of the copy sits inside a fitter: an element of the markup, named
+    /// a fitter by its type or a class, that sizes what it holds itself. Such an element is left to
+    /// its size rather than made to grow.</summary>
+    static bool InsideFitter(VisualElement element, VisualElement copy)
+    {
+        for (var node = element.hierarchy.parent; node != null && node.Pointer != copy.Pointer; node = node.hierarchy.parent)
+        {
+            if (node.GetIl2CppType().Name.Contains("Fitter", System.StringComparison.OrdinalIgnoreCase)
+                || GameUi.Classes(node).Any(c => c.Contains("fitter", System.StringComparison.OrdinalIgnoreCase)))
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     /// <summary>Starts looking for the photo's picture, unless a search is already running.</summary>

@@ -5,7 +5,7 @@ using BepInEx.Logging;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -50,7 +50,7 @@ internal static class PlayerPreview
     /// Loads the preview template from the loaded assets and, once, reads from the news block
     /// where its Tooltip's target sits.
     /// </summary>
-    public static void Learn(VisualElement block)
+    public static void Learn(VisualElement block = null)
     {
         const string previewTemplateName = "PlayerReportPreviewTooltip";
         try

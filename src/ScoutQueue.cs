@@ -48,3 +48,16 @@ static class ScoutQueue
         return () => stopping = true;
     }
 }
+
+/// What came of one player in a scouting run. Skipped, Refused and Error all count as not sent.
+internal enum ScoutOutcome
+{
+    Sent,
+    /// He is already being scouted, or was sent a scout earlier this session.
+    AlreadyScouting,
+    /// His scouting costs, and costly players are skipped.
+    Skipped,
+    /// The game declined, usually with its own reason.
+    Refused,
+    Error,
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using BepInEx.Logging;
 using SI.Bindable;
 using SI.Core;
@@ -68,6 +69,10 @@ static partial class ScreenWatch
             return UnityEngine.Time.unscaledTime < lookUntil;
         }
     }
+
+    // whether the handlers are on a panel manager's events; false before the first hook, when the
+    // hooking failed, and always in FM26
+    public static bool Hooked => hookedTo != IntPtr.Zero;
 
     public static void Tick()
     {
@@ -152,6 +157,36 @@ static partial class ScreenWatch
             hookedTo = IntPtr.Zero;
             EasyTrainingTalksPlugin.Logger.LogWarning($"[EasyTalk] screens: the game's panel events not followed ({e.GetType().Name}: {e.Message})");
         }
+    }
+
+    // whether the panel manager has the three events under these names, each of the delegate type the
+    // handlers are made as; a game built otherwise has them under other names or types
+    private static bool PanelEventsMatch()
+    {
+        return HasEvent("OnPanelReady", typeof(PanelManager.PanelReadyDelegate))
+            && HasEvent("OnPanelClosed", typeof(PanelManager.PanelClosedDelegate))
+            && HasEvent("OnNewHighestPanelAfterClosing", typeof(PanelManager.NewHighestPanelAfterClosingDelegate));
+    }
+
+    // an event, or a property or field the interop layer made of one, of that name and delegate type
+    private static bool HasEvent(string name, Type handler)
+    {
+        foreach (MemberInfo member in typeof(PanelManager).GetMember(name, BindingFlags.Public | BindingFlags.Instance))
+        {
+            Type type = member switch
+            {
+                EventInfo e => e.EventHandlerType,
+                PropertyInfo p => p.PropertyType,
+                FieldInfo f => f.FieldType,
+                _ => null,
+            };
+            if (type == handler)
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static void Changed()

@@ -1,7 +1,7 @@
 using BepInEx.Logging;
 using BepInEx.Core.Logging.Interpolation;
 using FM.UI;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using System;
 using System.Collections.Generic;

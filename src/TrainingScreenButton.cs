@@ -902,10 +902,10 @@ internal static class TrainingScreenButton
     reading.Players.Where(p => p.Team == null || teams.Contains(p.Team.Type))
       .Select(p => (p, TalkRules.Decide(p, cutoffs.For(p.Team)))).ToList();
 
-  private static List<(SquadTeam Team, int Size, int Forwards, int Midfielders, int Defenders)> Squads(SquadReader.Reading reading) =>
+  private static List<(SquadTeam Team, int Squad, int Active, int Loaned, int Injured)> Squads(SquadReader.Reading reading) =>
     reading.Teams.Where(reading.Squads.ContainsKey)
       .Select(team => (team, reading.Players.Count(p => p.Team == team),
-        reading.Squads[team].Forwards, reading.Squads[team].Midfielders, reading.Squads[team].Defenders)).ToList();
+        reading.Squads[team].players, reading.Squads[team].loans, reading.Squads[team].out_)).ToList();
 
   /// <summary>How many players of the reading are in each team.</summary>
   private static List<(SquadTeam Team, int Size)> TeamSizes(SquadReader.Reading reading) =>

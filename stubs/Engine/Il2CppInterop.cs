@@ -102,3 +102,22 @@ namespace Il2CppInterop.Runtime.Injection
         public static void RegisterTypeInIl2Cpp<T>() where T : class => registered.Add(typeof(T));
     }
 }
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    /// <summary>A native array of objects, as the engine hands out its lists of objects.</summary>
+    public class Il2CppReferenceArray<T> : Il2CppObjectBase, IEnumerable<T> where T : Il2CppObjectBase
+    {
+        readonly T[] items;
+
+        public Il2CppReferenceArray(T[] items) => this.items = items;
+
+        public int Length => items.Length;
+
+        public T this[int index] => items[index];
+
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+}

@@ -202,6 +202,16 @@ namespace FMActionLink.Mac
 
         private static bool OnMainThread() => SendBool(Class("NSThread"), Sel("isMainThread")) != 0;
 
+        // The game's own window: the application's main window, else its key window; zero when it
+        // has neither, as while it starts.
+        private static nint GameWindow()
+        {
+            var app = Send(Class("NSApplication"), Sel("sharedApplication"));
+            if (app == IntPtr.Zero) return IntPtr.Zero;
+            var window = Send(app, Sel("mainWindow"));
+            return window != IntPtr.Zero ? window : Send(app, Sel("keyWindow"));
+        }
+
         // The cursor's position in global display coordinates, read from a freshly
         // created event that is released afterwards. Null on any failure.
         public static (int X, int Y)? CursorOnScreen()
