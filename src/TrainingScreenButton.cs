@@ -791,7 +791,7 @@ internal static class TrainingScreenButton
       : PlanFor(reading, Settings.Cutoffs, chosen).Count(p => TalkRules.IsTalk(p.Kind));
     foreach (var place in places)
     {
-      if (place.Badge?.panel == null) continue;
+      if (place.Badge == null) continue;
       // The badge is hidden when no team is chosen, even though players with no team are still
       // counted.
       if (reading == null || chosen.Count == 0) place.Badge.style.display = DisplayStyle.None;

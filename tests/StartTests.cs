@@ -1,0 +1,49 @@
+using BepInEx;
+using StandInGame;
+using Xunit;
+
+namespace EasyTrainingTalks.Tests;
+
+/// <summary>
+/// The start, through the stand-in game: <see cref="Session.Start"/> gives the one game of the test run (the engine
+/// and the plug-in keep statics), so a test begins by closing what an earlier one left open (key escape) and showing
+/// its own screen.
+/// </summary>
+public class StartTests
+{
+    [Fact]
+    public void TheLoadedPluginMountsItsButtonAfterTheViewDropdownWithTheDaysCount()
+    {
+        var game = Session.Start();
+        game.Do("key escape");
+        game.Do("screen training");
+        game.Do("wait 3");
+
+        var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        Assert.Contains($"[EasyTalk] {EasyTrainingTalksPlugin.Version} loaded", log);
+        Assert.True(File.Exists(Path.Combine(Paths.BepInExRootPath, "config", EasyTrainingTalksPlugin.Guid + ".cfg")));
+
+        // The group follows the dropdown's branch in the header. With the default cutoffs the world's first team
+        // has five talks: two praised ratings, one criticised, one rise and one fall of three or more attributes.
+        var lines = game.Do("dump").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var dropdown = Array.FindIndex(lines, l => l.Trim() == "SIDropdown #ViewDropdown");
+        Assert.True(dropdown >= 0, "no view dropdown shown");
+        var next = Array.FindIndex(lines, dropdown + 1, l => Indent(l) <= Indent(lines[dropdown]));
+        Assert.Equal("VisualElement #easytalk-buttons", lines[next].Trim());
+        Assert.Contains("Label .buttons-button-text \"5\"", Below(lines, next));
+
+        // A mount in an inbox message shows the count the day's reading already gave.
+        game.Do("screen inbox");
+        game.Do("wait 3");
+        lines = game.Do("dump").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var group = Array.FindIndex(lines, l => l.Trim() == "VisualElement #easytalk-buttons");
+        Assert.True(group >= 0, "no button in the inbox message");
+        Assert.Contains("Label .buttons-button-text \"5\"", Below(lines, group));
+    }
+
+    static int Indent(string line) => line.Length - line.TrimStart().Length;
+
+    /// <summary>The lines of an element's subtree in a dump, trimmed.</summary>
+    static List<string> Below(string[] lines, int at) =>
+        lines.Skip(at + 1).TakeWhile(l => Indent(l) > Indent(lines[at])).Select(l => l.Trim()).ToList();
+}
