@@ -507,9 +507,9 @@ internal static class CytatecScout
             if (item == null)
             {
                 var gate = list[0];
-                // When no row is enabled, the first row decides: a field value of 1 means Refused
-                // and anything else means Error. Its text becomes the reason.
-                return new Offer(null, reference, GameData.Number(GameData.Field(GameData.AsRecord(GameData.Field(gate, "ActionData")), "1097618243")) == 1 ? ScoutOutcome.Refused : ScoutOutcome.Error, GameData.Field(gate, "Text")?.AsString(), 0, false, null);
+                // When no row is enabled, the first row decides: its in-progress field at 1 means
+                // AlreadyScouting and anything else means Error. Its text becomes the reason.
+                return new Offer(null, reference, GameData.Number(GameData.Field(GameData.AsRecord(GameData.Field(gate, "ActionData")), "1097618243")) == 1 ? ScoutOutcome.AlreadyScouting : ScoutOutcome.Error, GameData.Field(gate, "Text")?.AsString(), 0, false, null);
             }
 
             var actionData = GameData.AsRecord(GameData.Field(item, "ActionData"));

@@ -1345,7 +1345,7 @@ internal static class Probe
                 continue;
             }
 
-            foreach (VisualElement element in GameUi.Descendants(preview).Prepend(preview))
+            foreach (VisualElement element in GameUi.Descendants(preview))
             {
                 Tooltip? tooltip = element.TryCast<Tooltip>();
 

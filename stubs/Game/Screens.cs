@@ -45,7 +45,8 @@ public sealed partial class Screens
         Tooltip.s_floatingElement = Floating;
 
         PersonPicture = new VisualTreeAsset("PersonPicture", into => into.Add(new Face(this) { BindingPath = "person" }));
-        new VisualTreeAsset("PlayerReportPreviewTooltip", Preview).m_Usings.Add(new VisualTreeAsset.UsingEntry("PersonPicture", PersonPicture));
+        PreviewTemplate = new VisualTreeAsset("PlayerReportPreviewTooltip", Preview);
+        PreviewTemplate.m_Usings.Add(new VisualTreeAsset.UsingEntry("PersonPicture", PersonPicture));
         ManualSingleton<PanelManager>.Instance.Addresses[PlayerReportAddress] = Panel("PlayerReport");
     }
 

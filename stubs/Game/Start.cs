@@ -176,16 +176,34 @@ public sealed partial class Session
         return false;
     }
 
-    /// <summary>An element by "#name", else by its text, else by its tooltip, else by a part of its text.</summary>
+    /// <summary>An element by "#name" or ".class", else by its text, else by its tooltip, else by a part of its
+    /// text; "N:what" is the n-th such element, and "&lt;what" or "&gt;what" the element just before or after it (a
+    /// switch beside its label), or beside its nearest ancestor that has one there.</summary>
     static VisualElement Find(string what)
     {
+        if (what.Length > 1 && what[0] is '<' or '>')
+            return Beside(Find(what[1..]), what[0] == '<' ? -1 : 1);
+        var skip = 0;
+        if (what.IndexOf(':') is > 0 and var colon && int.TryParse(what[..colon], out var nth) && nth > 0)
+            (skip, what) = (nth - 1, what[(colon + 1)..]);
         var shown = ShownElements().ToList();
+        VisualElement Nth(Func<VisualElement, bool> match) => shown.Where(match).Skip(skip).FirstOrDefault();
         if (what.StartsWith('#'))
-            return shown.FirstOrDefault(e => e.name == what[1..]);
+            return Nth(e => e.name == what[1..]);
+        if (what.StartsWith('.'))
+            return Nth(e => e.GetClasses().Contains(what[1..]));
         static string TextOf(VisualElement e) => (e as TextElement)?.text?.Trim() ?? "";
-        return shown.FirstOrDefault(e => TextOf(e).Equals(what, StringComparison.OrdinalIgnoreCase))
-            ?? shown.FirstOrDefault(e => string.Equals(e.tooltip, what, StringComparison.OrdinalIgnoreCase))
-            ?? shown.FirstOrDefault(e => TextOf(e).Contains(what, StringComparison.OrdinalIgnoreCase));
+        return Nth(e => TextOf(e).Equals(what, StringComparison.OrdinalIgnoreCase))
+            ?? Nth(e => string.Equals(e.tooltip, what, StringComparison.OrdinalIgnoreCase))
+            ?? Nth(e => TextOf(e).Contains(what, StringComparison.OrdinalIgnoreCase));
+    }
+
+    static VisualElement Beside(VisualElement element, int step)
+    {
+        for (var up = element; up?.parent != null; up = up.parent)
+            if (up.parent.hierarchy.IndexOf(up) + step is var at && at >= 0 && at < up.parent.hierarchy.childCount)
+                return up.parent.hierarchy.ElementAt(at);
+        return null;
     }
 
     /// <summary>The shown elements of a tree with their depths; with <paramref name="plain"/> false, elements that
