@@ -251,7 +251,8 @@ internal static class OlderGame
     /// <summary>What the game printed, and the folder it ran in (its BepInEx folder holds the log and settings).</summary>
     public static (string Output, string Folder) Run(string script, string world = "world-26.json")
     {
-        var folder = Directory.CreateTempSubdirectory("older-game").FullName;
+        // Under the test output, so the runs go with it rather than piling up in the temporary folder.
+        var folder = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "older-game", Path.GetRandomFileName())).FullName;
         var start = new ProcessStartInfo("dotnet",
             [Path.Combine(AppContext.BaseDirectory, "Game.dll"), Path.Combine(AppContext.BaseDirectory, world)])
         {

@@ -265,6 +265,7 @@ public sealed partial class Screens
             var row = Row(null);
             row.Add(Text($"{i + 1}.", size: 12));
             row.Add(Text(person["Name"]?.AsString()));
+            row.Add(PreviewCard($"Screen.News.Card{ranking[i].Uid}", Records.Person(ranking[i].Uid)));
             row.Add(cell);
             row.Add(Text(ranking[i].Value, size: 12));
             list.Add(row);
