@@ -41,6 +41,27 @@ public class StartTests
         Assert.Contains("Label .buttons-button-text \"5\"", Below(lines, group));
     }
 
+    [Fact]
+    public void ANewerBuildInTheCatalogIsInstalledAndTheRestartNoteShowsOnTheButtonAndInTheWindow()
+    {
+        // The updater runs once, at load, so this game runs in a process of its own with the catalog set.
+        var catalog = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "catalog", Path.GetRandomFileName()));
+        var build = Directory.CreateDirectory(Path.Combine(catalog.FullName, "EasyTalks.FM27", "9.0.0"));
+        File.Copy(typeof(EasyTrainingTalksPlugin).Assembly.Location, Path.Combine(build.FullName, "EasyTrainingTalks.dll"));
+        Environment.SetEnvironmentVariable("EASYTALK_CATALOG", catalog.FullName);
+        try
+        {
+            var (output, folder) = OlderGame.Run("screen training\nwait 3\ndump\nclick Easy Talk\nwait 3\ndump", "world.json");
+            Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "plugins", "EasyTrainingTalks.dll")));
+            Assert.Contains("Label .buttons-button-text \"Restart the game\" (tooltip: Version 9.0.0 installed: restart the game to use it.)", output);
+            Assert.Contains("Label \"Version 9.0.0 installed: restart the game to use it.\"", output);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EASYTALK_CATALOG", null);
+        }
+    }
+
     static int Indent(string line) => line.Length - line.TrimStart().Length;
 
     /// <summary>The lines of an element's subtree in a dump, trimmed.</summary>
