@@ -2,7 +2,6 @@
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace BepInEx.Unity.IL2CPP;

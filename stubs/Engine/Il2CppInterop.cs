@@ -17,11 +17,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>The object's native address: a handle that IL2CPP.PointerToObject turns back into it.</summary>
         public IntPtr Pointer => pointer != IntPtr.Zero ? pointer : pointer = GCHandle.ToIntPtr(GCHandle.Alloc(this));
 
-        public bool WasCollected => false;
-
         public T TryCast<T>() where T : class => this as T;
-
-        public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
     }
 }
 
@@ -71,10 +67,6 @@ namespace Il2CppInterop.Runtime
         /// <summary>The object a pointer stands for.</summary>
         public static T PointerToObject<T>(IntPtr pointer) where T : class =>
             pointer == IntPtr.Zero ? null : GCHandle.FromIntPtr(pointer).Target as T;
-
-        public static IntPtr ManagedStringToIl2Cpp(string text) => text == null ? IntPtr.Zero : ObjectToPointer(new Il2CppSystem.String(text));
-
-        public static string Il2CppStringToManaged(IntPtr pointer) => PointerToObject<Il2CppSystem.String>(pointer)?.Value;
     }
 
     public static class Il2CppType
@@ -111,10 +103,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         readonly T[] items;
 
         public Il2CppReferenceArray(T[] items) => this.items = items;
-
-        public int Length => items.Length;
-
-        public T this[int index] => items[index];
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
 

@@ -21,18 +21,7 @@ namespace Il2CppSystem
 
         public string Name => Managed.Name;
 
-        public string FullName => Managed.FullName;
-
         public static Type From(System.Type type) => new() { Managed = type };
-    }
-
-    public class String : Object
-    {
-        public String(string value) => Value = value;
-
-        public string Value { get; }
-
-        public override string ToString() => Value;
     }
 
     public class Exception : Object
@@ -61,22 +50,10 @@ namespace Il2CppSystem
         {
             if (a == null) return b;
             if (b == null) return a;
-            var combined = (T)MemberwiseCloneOf(a);
+            var combined = (T)a.MemberwiseClone();
             combined.Target = System.Delegate.Combine(a.Target, b.Target);
             return combined;
         }
-
-        public static T Remove<T>(T a, T b) where T : MulticastDelegate
-        {
-            if (a == null || b == null) return a;
-            var rest = System.Delegate.Remove(a.Target, b.Target);
-            if (rest == null) return null;
-            var removed = (T)MemberwiseCloneOf(a);
-            removed.Target = rest;
-            return removed;
-        }
-
-        static object MemberwiseCloneOf(MulticastDelegate d) => d.MemberwiseClone();
     }
 
     public class Action : MulticastDelegate
@@ -85,20 +62,7 @@ namespace Il2CppSystem
 
         public void Invoke() => Target?.DynamicInvoke();
 
-        public static implicit operator Action(System.Action action) => action == null ? null : new Action(action);
-
         public static Action operator +(Action a, Action b) => Combine(a, b);
-
-        public static Action operator -(Action a, Action b) => Remove(a, b);
-    }
-
-    public class Action<T> : MulticastDelegate
-    {
-        public Action(System.Delegate target) : base(target) { }
-
-        public void Invoke(T arg) => Target?.DynamicInvoke(arg);
-
-        public static implicit operator Action<T>(System.Action<T> action) => action == null ? null : new Action<T>(action);
     }
 }
 
@@ -115,25 +79,11 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => items.Count;
 
-        public T this[int index]
-        {
-            get => items[index];
-            set => items[index] = value;
-        }
+        public T this[int index] => items[index];
 
         public void Add(T item) => items.Add(item);
 
-        public bool Remove(T item) => items.Remove(item);
-
-        public void RemoveAt(int index) => items.RemoveAt(index);
-
-        public void Insert(int index, T item) => items.Insert(index, item);
-
-        public void Clear() => items.Clear();
-
         public bool Contains(T item) => items.Contains(item);
-
-        public int IndexOf(T item) => items.IndexOf(item);
 
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 

@@ -23,8 +23,6 @@ public abstract class EventBase : Il2CppSystem.Object
 {
     internal bool stopped;
 
-    public VisualElement target { get; internal set; }
-
     /// <summary>The event goes to no further element; the callbacks of the current one still run.</summary>
     public void StopPropagation() => stopped = true;
 
@@ -35,7 +33,7 @@ public abstract class EventBase : Il2CppSystem.Object
 /// <summary>An event of the pointer; the button is 0 for the left one.</summary>
 public abstract class PointerEventBase : EventBase
 {
-    public int button { get; internal set; }
+    public int button { get; }
 }
 
 public sealed class PointerDownEvent : PointerEventBase { }
@@ -70,7 +68,6 @@ static class Dispatch
     /// others from the parent up, until a callback stops it. A disabled element takes no pointer event.</summary>
     internal static void Send(VisualElement target, EventBase e)
     {
-        e.target = target;
         var path = new List<VisualElement>();
         if (e.Propagates)
             for (var up = target.parent; up != null; up = up.parent) path.Add(up);

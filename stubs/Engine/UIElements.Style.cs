@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine.UIElements;
 
 /// <summary>A style value's state: Null when it is not set, Undefined when it holds a value.</summary>
-public enum StyleKeyword { Null, Undefined, Auto, None, Initial }
+public enum StyleKeyword { Null, Undefined, Auto }
 
 public enum LengthUnit { Pixel, Percent }
 
@@ -15,7 +15,7 @@ public enum DisplayStyle { Flex, None }
 
 public enum Visibility { Visible, Hidden }
 
-public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
+public enum FlexDirection { Column, Row, RowReverse }
 
 public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
 
@@ -41,32 +41,16 @@ public struct Length(float value, LengthUnit unit = LengthUnit.Pixel)
     public static implicit operator Length(float value) => new(value);
 }
 
-public struct Angle(float value, AngleUnit unit)
-{
-    public float value = value;
-    public AngleUnit unit = unit;
-}
+// Nothing is drawn here, so the transforms and the font keep none of the values they are made with.
+public struct Angle(float value, AngleUnit unit);
 
-public struct Rotate(Angle angle)
-{
-    public Angle angle = angle;
-}
+public struct Rotate(Angle angle);
 
-public struct Scale(Vector3 value)
-{
-    public Vector3 value = value;
-}
+public struct Scale(Vector3 value);
 
-public struct TransformOrigin(Length x, Length y, float z)
-{
-    public Length x = x, y = y;
-    public float z = z;
-}
+public struct TransformOrigin(Length x, Length y, float z);
 
-public struct FontDefinition
-{
-    public Font font;
-}
+public struct FontDefinition;
 
 /// <summary>An image for a background: a texture, a render texture or a sprite.</summary>
 public struct Background
@@ -123,28 +107,16 @@ public struct StyleEnum<T>(T value) where T : struct, Enum
 public struct StyleBackground(Background value)
 {
     public Background value = value;
-    public StyleKeyword keyword = StyleKeyword.Undefined;
 }
 
-public struct StyleRotate(Rotate value)
-{
-    public Rotate value = value;
-    public StyleKeyword keyword = StyleKeyword.Undefined;
-}
+public struct StyleRotate(Rotate value);
 
 public struct StyleScale(Scale value)
 {
-    public Scale value = value;
-    public StyleKeyword keyword = StyleKeyword.Undefined;
-
     public static implicit operator StyleScale(Scale value) => new(value);
 }
 
-public struct StyleTransformOrigin(TransformOrigin value)
-{
-    public TransformOrigin value = value;
-    public StyleKeyword keyword = StyleKeyword.Undefined;
-}
+public struct StyleTransformOrigin(TransformOrigin value);
 
 public struct StyleFontDefinition(FontDefinition value)
 {

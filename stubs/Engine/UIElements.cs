@@ -1,13 +1,13 @@
 // A stand-in for the engine's UI toolkit: a tree of elements with names, classes, inline style, text, images,
-// templates and documents. An element is on a panel while its tree's root is the root of a shown document
-// (a UIDocument on an active game object). Styles, layout and events are in the files beside this one.
+// templates and documents. An element is on a panel while its tree's root is the root of a document (a
+// UIDocument). Styles, layout and events are in the files beside this one.
 namespace UnityEngine.UIElements;
 
 public enum PickingMode { Position, Ignore }
 
 public class VisualElement : Il2CppSystem.Object
 {
-    public enum MeasureMode { Undefined, Exactly, AtMost }
+    public enum MeasureMode { Undefined }
 
     internal readonly List<VisualElement> children = new();
     readonly List<string> classes = new();
@@ -208,8 +208,6 @@ public class Image : VisualElement
 /// <summary>The root of a copy of a template, or a place for a nested template still to be filled.</summary>
 public class TemplateContainer : VisualElement
 {
-    public TemplateContainer() { }
-
     public TemplateContainer(string templateId) => this.templateId = templateId;
 
     public string templateId { get; }
@@ -251,29 +249,25 @@ public class VisualTreeAsset : Object
     }
 }
 
-/// <summary>A document: its root is on its own panel, the size of the screen, while its game object is active.
-/// The start makes one with <c>new GameObject(name).AddComponent&lt;UIDocument&gt;()</c>.</summary>
+/// <summary>A document: its root is on its own panel, the size of the screen. The start makes one with
+/// <c>new GameObject(name).AddComponent&lt;UIDocument&gt;()</c>.</summary>
 public class UIDocument : MonoBehaviour
 {
     /// <summary>The screen's size in pixels.</summary>
     public static readonly Vector2 ScreenSize = new(1920, 1080);
 
-    readonly Panel own;
-
     public UIDocument()
     {
         rootVisualElement = new VisualElement();
-        own = new Panel(rootVisualElement);
+        rootVisualElement.SetPanel(new Panel(rootVisualElement));
     }
 
     public VisualElement rootVisualElement { get; }
 
-    internal override void ActiveChanged() => rootVisualElement.SetPanel(gameObject.activeSelf ? own : null);
-
     static int laidOut = -1;
 
     /// <summary>The engine's panel step for the start, once a frame after the components' Update: when a tree, a
-    /// text or a style has changed, lays out each shown document and sends a GeometryChangedEvent to every element
+    /// text or a style has changed, lays out each document and sends a GeometryChangedEvent to every element
     /// whose rect changed, again until the callbacks change nothing more (at most eight rounds).</summary>
     public static void UpdatePanels()
     {
@@ -281,7 +275,7 @@ public class UIDocument : MonoBehaviour
         {
             laidOut = Layout.version;
             var changed = new List<VisualElement>();
-            foreach (var document in live.OfType<UIDocument>().Where(d => d.rootVisualElement.panel != null))
+            foreach (var document in live.OfType<UIDocument>())
             {
                 Layout.Place(document.rootVisualElement, new Rect(0, 0, ScreenSize.x, ScreenSize.y));
                 Layout.Changed(document.rootVisualElement, changed);

@@ -1,5 +1,5 @@
 // A stand-in for the engine's core: objects, game objects and their components, the clock, the application,
-// and the plain value types (colours, rectangles, vectors) and assets (textures, sprites, fonts) the plug-in uses.
+// and the plain value types (colours, rectangles, vectors) and assets (textures, sprites) the plug-in uses.
 // The start drives it: it sets Application.productName, calls Time.Advance to begin each frame and
 // MonoBehaviour.UpdateAll to run the components' Update.
 using System.Reflection;
@@ -21,49 +21,28 @@ public class Object : Il2CppSystem.Object
 
     public HideFlags hideFlags { get; set; }
 
-    /// <summary>The objects of a type that are on an active game object (or belong to none).</summary>
+    /// <summary>The objects of a type.</summary>
     public static Il2CppReferenceArray<Object> FindObjectsByType(Il2CppSystem.Type type, FindObjectsSortMode sortMode) =>
-        new(live.Where(o => type.Managed.IsInstanceOfType(o) && (o as Component)?.gameObject?.activeSelf != false
-            && (o as GameObject)?.activeSelf != false).ToArray());
+        new(live.Where(type.Managed.IsInstanceOfType).ToArray());
 }
 
 [Flags]
-public enum HideFlags { None = 0, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 public enum FindObjectsSortMode { None }
 
 public class GameObject : Object
 {
-    readonly List<Component> components = new();
-
     public GameObject(string name) => this.name = name;
-
-    public bool activeSelf { get; private set; } = true;
-
-    /// <summary>Shows or hides the object: its components' parts (a document's UI) go with it.</summary>
-    public void SetActive(bool value)
-    {
-        if (activeSelf == value) return;
-        activeSelf = value;
-        foreach (var component in components) component.ActiveChanged();
-    }
 
     /// <summary>Adds a component. A plug-in's type (one with a pointer constructor) must have been registered
     /// with the interop layer first; the engine's and the game's own types are made as they are.</summary>
     public T AddComponent<T>() where T : Component
     {
-        T component;
-        if (typeof(T).GetConstructor([typeof(IntPtr)]) != null)
-        {
-            if (!ClassInjector.IsTypeRegisteredInIl2Cpp(typeof(T)))
-                throw new InvalidOperationException($"{typeof(T).Name} is not registered with the interop layer");
-            component = (T)Activator.CreateInstance(typeof(T), IntPtr.Zero);
-        }
-        else component = Activator.CreateInstance<T>();
-        component.gameObject = this;
-        components.Add(component);
-        component.ActiveChanged();
-        return component;
+        if (typeof(T).GetConstructor([typeof(IntPtr)]) == null) return Activator.CreateInstance<T>();
+        if (!ClassInjector.IsTypeRegisteredInIl2Cpp(typeof(T)))
+            throw new InvalidOperationException($"{typeof(T).Name} is not registered with the interop layer");
+        return (T)Activator.CreateInstance(typeof(T), IntPtr.Zero);
     }
 }
 
@@ -72,11 +51,6 @@ public class Component : Object
     public Component() { }
 
     public Component(IntPtr pointer) : base(pointer) { }
-
-    public GameObject gameObject { get; internal set; }
-
-    /// <summary>Called when the component joins its game object and when that object is shown or hidden.</summary>
-    internal virtual void ActiveChanged() { }
 }
 
 public class MonoBehaviour : Component
@@ -85,12 +59,11 @@ public class MonoBehaviour : Component
 
     public MonoBehaviour(IntPtr pointer) : base(pointer) { }
 
-    /// <summary>The engine's frame step for the start: calls Update on every component of an active game object
-    /// that has one. An exception is written to the error output and the next component runs, as the engine
-    /// logs it and goes on.</summary>
+    /// <summary>The engine's frame step for the start: calls Update on every component that has one. An exception
+    /// is written to the error output and the next component runs, as the engine logs it and goes on.</summary>
     public static void UpdateAll()
     {
-        foreach (var behaviour in live.OfType<MonoBehaviour>().Where(b => b.gameObject?.activeSelf == true).ToList())
+        foreach (var behaviour in live.OfType<MonoBehaviour>().ToList())
         {
             var update = behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
             try { update?.Invoke(behaviour, null); }
@@ -162,10 +135,7 @@ public struct Vector2(float x, float y)
     public float x = x, y = y;
 }
 
-public struct Vector3(float x, float y, float z)
-{
-    public float x = x, y = y, z = z;
-}
+public struct Vector3(float x, float y, float z);
 
 public struct Rect(float x, float y, float width, float height) : IEquatable<Rect>
 {
@@ -192,15 +162,15 @@ public struct Rect(float x, float y, float width, float height) : IEquatable<Rec
     public static bool operator !=(Rect a, Rect b) => !(a == b);
 }
 
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum FontStyle { Normal, Bold }
 
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum TextAnchor { MiddleCenter, MiddleRight }
 
-public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+public enum ScaleMode { ScaleToFit }
 
 public enum TextureFormat { RGBA32 = 4 }
 
-public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureWrapMode { Clamp }
 
 public class Texture : Object
 {
@@ -232,5 +202,3 @@ public class Texture2D : Texture
 public class RenderTexture : Texture { }
 
 public class Sprite : Object { }
-
-public class Font : Object { }

@@ -72,8 +72,6 @@ public partial class World
     public class Listed
     {
         public int Uid { get; set; }
-
-        public long Duration { get; set; }
     }
 
     public class Duration
@@ -222,7 +220,7 @@ public sealed partial class Records
                 Say($"[game] {name} is on the shortlist \"{shown}\" already");
             else
             {
-                list.Players.Add(new World.Listed { Uid = uid, Duration = code });
+                list.Players.Add(new World.Listed { Uid = uid });
                 Say($"[game] {name} is on the shortlist \"{shown}\" now ({Desk.Durations.FirstOrDefault(d => d.Code == code)?.Words ?? code.ToString()})");
             }
         }

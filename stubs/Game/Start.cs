@@ -155,12 +155,12 @@ public sealed partial class Session
         return "";
     }
 
-    /// <summary>The roots of the shown documents.</summary>
+    /// <summary>The roots of the documents.</summary>
     static IEnumerable<VisualElement> Roots() =>
         UnityEngine.Object.FindObjectsByType(Il2CppType.Of<UIDocument>(), FindObjectsSortMode.None)
-            .Select(o => ((UIDocument)o).rootVisualElement).Where(r => r.panel != null);
+            .Select(o => ((UIDocument)o).rootVisualElement);
 
-    /// <summary>The shown elements of the shown documents, depth first, the plug-in's window first, as it is on
+    /// <summary>The shown elements of the documents, depth first, the plug-in's window first, as it is on
     /// top.</summary>
     static IEnumerable<VisualElement> ShownElements()
     {

@@ -13,8 +13,6 @@ public struct PropertyID
 public struct ContextID
 {
     public uint id;
-
-    public ContextID(uint id) => this.id = id;
 }
 
 /// <summary>What a set knows about one identifier.</summary>

@@ -2,7 +2,6 @@
 // talk's action comes in. Each method opens what it names through the panel manager; the stand-in game's flows
 // call them in the game's order, so the plug-in's hooks on them see what the game would do.
 using System.Runtime.CompilerServices;
-using SI.Bindable;
 using SI.Core;
 using Il2CppGeneric = Il2CppSystem.Collections.Generic;
 

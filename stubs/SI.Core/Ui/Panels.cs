@@ -63,8 +63,6 @@ public class PanelManager : Il2CppSystem.Object
         public static implicit operator PanelReadyDelegate(System.Action<Panel> action) => action == null ? null : new(action);
 
         public static PanelReadyDelegate operator +(PanelReadyDelegate a, PanelReadyDelegate b) => Combine(a, b);
-
-        public static PanelReadyDelegate operator -(PanelReadyDelegate a, PanelReadyDelegate b) => Remove(a, b);
     }
 
     public class PanelClosedDelegate : Il2CppSystem.MulticastDelegate
@@ -76,8 +74,6 @@ public class PanelManager : Il2CppSystem.Object
         public static implicit operator PanelClosedDelegate(System.Action<PanelID, uint> action) => action == null ? null : new(action);
 
         public static PanelClosedDelegate operator +(PanelClosedDelegate a, PanelClosedDelegate b) => Combine(a, b);
-
-        public static PanelClosedDelegate operator -(PanelClosedDelegate a, PanelClosedDelegate b) => Remove(a, b);
     }
 
     public class NewHighestPanelAfterClosingDelegate : Il2CppSystem.MulticastDelegate
@@ -89,8 +85,6 @@ public class PanelManager : Il2CppSystem.Object
         public static implicit operator NewHighestPanelAfterClosingDelegate(System.Action<Panel> action) => action == null ? null : new(action);
 
         public static NewHighestPanelAfterClosingDelegate operator +(NewHighestPanelAfterClosingDelegate a, NewHighestPanelAfterClosingDelegate b) => Combine(a, b);
-
-        public static NewHighestPanelAfterClosingDelegate operator -(NewHighestPanelAfterClosingDelegate a, NewHighestPanelAfterClosingDelegate b) => Remove(a, b);
     }
 
     uint instances;
