@@ -3,6 +3,7 @@ using SI.Core;
 using StandInGame;
 using UnityEngine.UIElements;
 using Xunit;
+using static EasyTrainingTalks.Tests.Steps;
 using Record = SI.Core.Record;
 
 namespace EasyTrainingTalks.Tests;
@@ -40,8 +41,6 @@ public class ScoutTests
 
     static string[] Dump(Session game) => game.Do("dump").Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
-    static int Indent(string line) => line.Length - line.TrimStart().Length;
-
     /// <summary>The trimmed lines of the list's row for a player (the last block naming him: the cards come first).</summary>
     static List<string> Row(string[] lines, string name)
     {
@@ -53,7 +52,7 @@ public class ScoutTests
     /// <summary>The Scout button's words.</summary>
     static string ScoutButton(string[] lines) => lines.Select(l => l.Trim()).Last(l => l.StartsWith("Label \"Scout "));
 
-    static string Config => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "config", EasyTrainingTalksPlugin.Guid + ".cfg"));
+    static string Config => File.ReadAllText(Cfg);
 
     [Fact]
     public void TheButtonSitsRightAfterTheHeadlinesTextAndIsPutUpAgain()

@@ -1,6 +1,7 @@
 using BepInEx;
 using StandInGame;
 using Xunit;
+using static EasyTrainingTalks.Tests.Steps;
 
 namespace EasyTrainingTalks.Tests;
 
@@ -61,8 +62,6 @@ public class StartTests
             Environment.SetEnvironmentVariable("EASYTALK_CATALOG", null);
         }
     }
-
-    static int Indent(string line) => line.Length - line.TrimStart().Length;
 
     /// <summary>The lines of an element's subtree in a dump, trimmed.</summary>
     static List<string> Below(string[] lines, int at) =>

@@ -3,6 +3,7 @@ using StandInGame;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static EasyTrainingTalks.Tests.Steps;
 
 namespace EasyTrainingTalks.Tests;
 
@@ -13,23 +14,6 @@ namespace EasyTrainingTalks.Tests;
 /// </summary>
 public class TalkTests
 {
-    static string Cfg => Path.Combine(Paths.BepInExRootPath, "config", EasyTrainingTalksPlugin.Guid + ".cfg");
-
-    static List<string> Dump(Session game) =>
-        game.Do("dump").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToList();
-
-    /// <summary>The game on the training screen with the preview open and the day's squad read.</summary>
-    static Session Preview()
-    {
-        var game = Session.Start();
-        game.Do("key escape");
-        game.Do("screen training");
-        game.Do("wait 3");
-        game.Do("click Easy Talk");
-        game.Do("wait 1");
-        return game;
-    }
-
     /// <summary>Puts back the world file's talks and the settings, and lets the plug-in read the squad again, as its
     /// next click does once the day's reading is a few seconds old.</summary>
     static void Restore(Session game, string cfg)
@@ -100,7 +84,7 @@ public class TalkTests
     [Fact]
     public void AClickReadsTheSquadAndPreviewsEachTalkWithTheSquadsCards()
     {
-        var game = Preview();
+        var game = Preview(1);
         var lines = Dump(game);
         Assert.Contains("Label \"8 players · 5 talks in this batch\"", lines);
         // The talks go praise first, then criticism, the higher rating first within each.
@@ -119,7 +103,7 @@ public class TalkTests
     [Fact]
     public void ASwitchedTalkBlinksWhileHeldARowIsLeftOutAndCancelOrEscapeCloses()
     {
-        var game = Preview();
+        var game = Preview(1);
         // The looks of Bellini's row over a second.
         int Looks()
         {
@@ -160,7 +144,7 @@ public class TalkTests
     [Fact]
     public void ConfirmTalksToEachPlayerAndTheSummaryShowsHowEachTookItThenAndLater()
     {
-        var game = Preview();
+        var game = Preview(1);
         var cfg = File.ReadAllText(Cfg);
         try
         {
@@ -200,7 +184,7 @@ public class TalkTests
     [Fact]
     public void StopEndsTheRunAfterTheTalkInProgress()
     {
-        var game = Preview();
+        var game = Preview(1);
         var cfg = File.ReadAllText(Cfg);
         try
         {

@@ -7,6 +7,7 @@ using SI.Translation;
 using StandInGame;
 using UnityEngine.UIElements;
 using Xunit;
+using static EasyTrainingTalks.Tests.Steps;
 
 namespace EasyTrainingTalks.Tests;
 
@@ -16,33 +17,16 @@ namespace EasyTrainingTalks.Tests;
 /// </summary>
 public class WindowTests
 {
-    static string Cfg => Path.Combine(Paths.BepInExRootPath, "config", EasyTrainingTalksPlugin.Guid + ".cfg");
-
     static string Log() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
-
-    static List<string> Dump(Session game) =>
-        game.Do("dump").Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToList();
 
     /// <summary>The value a settings file gives a key.</summary>
     static string Setting(string file, string key) =>
         Regex.Match(File.ReadAllText(file), $@"^{key} = (.*)$", RegexOptions.Multiline).Groups[1].Value.Trim();
 
-    /// <summary>The training screen with the preview open.</summary>
-    static Session Preview()
-    {
-        var game = Session.Start();
-        game.Do("key escape");
-        game.Do("screen training");
-        game.Do("wait 3");
-        game.Do("click Easy Talk");
-        game.Do("wait 3");
-        return game;
-    }
-
     [Fact]
     public void TheSettingsSaveEachControlAndGoOnToThePreviewAndCancelLeavesThem()
     {
-        var game = Preview();
+        var game = Preview(3);
         var kept = File.ReadAllText(Cfg);
         try
         {
@@ -117,7 +101,7 @@ public class WindowTests
     [Fact]
     public void APlayersNameOpensTheGamesProfileForHim()
     {
-        var game = Preview();
+        var game = Preview(3);
         Assert.Contains("[game] panel PlayerReport opens for Lukas Brandt", game.Do("click Lukas Brandt"));
         var top = ManualSingleton<PanelManager>.Instance.Stack[^1];
         Assert.Equal(("PlayerReport", "player", 2003), (top.ID.name, top.ParameterName, Records.Uid(top.Parameter)));
@@ -132,7 +116,7 @@ public class WindowTests
     public void PhotosAndPreviewCardsShowTheirOwnPlayer()
     {
         // Each photo beside a name in the preview is that player's, and it is let go of with the window.
-        var game = Preview();
+        var game = Preview(3);
         var lines = Dump(game);
         const string Photo = "Image (image: UI: portrait of ";
         var photos = lines.Select((l, i) => (l, i)).Where(x => x.l.StartsWith(Photo)).ToList();
