@@ -74,6 +74,16 @@ public class TalkTests
             Assert.Contains("TalkTo = 0,18", File.ReadAllText(Cfg));
             game.Do("key escape");
             Assert.Contains("Label .buttons-button-text \"7\"", Dump(game));
+
+            // With no team chosen there is nobody to talk to, and the badge is hidden.
+            game.Do("click Easy Talk");
+            game.Do("wait 1");
+            game.Do("click First Team");
+            game.Do("click Under 20s");
+            Assert.Contains("Label \"Nobody to talk to with the current cutoffs and teams.\"", Dump(game));
+            Assert.Contains("TalkTo = -1", File.ReadAllText(Cfg));
+            game.Do("key escape");
+            Assert.DoesNotContain("Label .buttons-button-text \"7\"", Dump(game));
         }
         finally
         {

@@ -368,7 +368,7 @@ static class Layout
                 sizes[k] = Clamp(sizes[k], row ? child.style.minWidth : child.style.minHeight, mainRoom);
             }
             free = mainRoom - line.Select((i, k) => sizes[k] + items[i].Before + items[i].After).Sum();
-            float lineCross = wrap ? line.Max(i => (row ? items[i].Size.y : items[i].Size.x) + items[i].CrossBefore + items[i].CrossAfter) : crossRoom;
+            float lineCross = wrap && line.Count > 0 ? line.Max(i => (row ? items[i].Size.y : items[i].Size.x) + items[i].CrossBefore + items[i].CrossAfter) : crossRoom;
             var justify = s.justifyContent.Or(Justify.FlexStart);
             float at = free <= 0 ? 0 : justify switch { Justify.Center => free / 2, Justify.FlexEnd => free, _ => 0 };
             float between = free > 0 && justify == Justify.SpaceBetween && line.Count > 1 ? free / (line.Count - 1) : 0;
