@@ -1,14 +1,10 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using FMActionLink.Updater;
 using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
-
-// The tests reach the plug-in's internal classes.
-[assembly: InternalsVisibleTo("EasyTrainingTalks.Tests")]
 
 namespace EasyTrainingTalks;
 

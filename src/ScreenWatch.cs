@@ -71,7 +71,7 @@ static partial class ScreenWatch
     }
 
     // whether the handlers are on a panel manager's events; false before the first hook, when the
-    // hooking failed, and always in FM26
+    // hooking failed, and always on the older game version
     public static bool Hooked => hookedTo != IntPtr.Zero;
 
     public static void Tick()

@@ -90,7 +90,7 @@ public class ScoutTests
             Row(lines, "Mateo Alvarez").SkipWhile(l => l != "Label \"Mateo Alvarez\"").Take(4));
         Assert.Contains("Label \"£210K\"", shown);
         Assert.Contains("Label \"£85M - £110M\"", shown);
-        var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        var log = Log();
         Assert.Contains("CYTATEC: 10 players, CP unknown, 2 fully scouted (knowledge read for 10)", log);
     }
 

@@ -20,9 +20,8 @@ public class StartTests
         game.Do("screen training");
         game.Do("wait 3");
 
-        var log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
-        Assert.Contains($"[EasyTalk] {EasyTrainingTalksPlugin.Version} loaded", log);
-        Assert.True(File.Exists(Path.Combine(Paths.BepInExRootPath, "config", EasyTrainingTalksPlugin.Guid + ".cfg")));
+        Assert.Contains($"[EasyTalk] {EasyTrainingTalksPlugin.Version} loaded", Log());
+        Assert.True(File.Exists(Cfg));
 
         // The group follows the dropdown's branch in the header. With the default cutoffs the world's first team
         // has five talks: two praised ratings, one criticised, one rise and one fall of three or more attributes.

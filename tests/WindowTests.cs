@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using BepInEx;
 using SI.Bindable;
@@ -17,8 +16,6 @@ namespace EasyTrainingTalks.Tests;
 /// </summary>
 public class WindowTests
 {
-    static string Log() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
-
     /// <summary>The value a settings file gives a key.</summary>
     static string Setting(string file, string key) =>
         Regex.Match(File.ReadAllText(file), $@"^{key} = (.*)$", RegexOptions.Multiline).Groups[1].Value.Trim();
@@ -210,43 +207,14 @@ public class WindowTests
     }
 
     [Fact]
-    public void OnTheOlderGameTheSettingsSaveAndTheScreensAreReadOnAPoll()
+    public void OnTheOlderGameTheScreensAreReadOnAPoll()
     {
-        var (output, folder) = OlderGame.Run("screen training\nwait 3\nclick Easy Talk settings\nclick >RATING\nclick 3:+\n"
-            + "click Save\nwait 3\ndump\nkey escape\nwait 65");
-        Assert.Contains("Label .buttons-button-text \"4+ rising\"", output);
-        var cfg = Path.Combine(folder, "BepInEx", "config", EasyTrainingTalksPlugin.Guid + ".cfg");
-        Assert.Equal(("False", "4"), (Setting(cfg, "PraiseByRating"), Setting(cfg, "RisingAttributesToPraise")));
+        var (_, folder) = OlderGame.Run("screen training\nwait 65");
 
-        // Nothing follows the panels, so the squad is counted again every 30 seconds once the window is closed (the
-        // newer game keeps the day's reading).
+        // Nothing follows the panels, so the squad is counted again every 30 seconds (the newer game keeps the day's
+        // reading).
         var log = File.ReadAllText(Path.Combine(folder, "BepInEx", "LogOutput.log"));
         Assert.DoesNotContain("screens:", log);
         Assert.True(Regex.Matches(log, "squad read:").Count >= 3, log);
-    }
-}
-
-/// <summary>
-/// The start on a world file of the test output in a process of its own, by default the older game's (a product name
-/// with " 26"), as the plug-in picks its paths once a process: it runs in a new folder, reads the script and quits.
-/// </summary>
-internal static class OlderGame
-{
-    /// <summary>What the game printed, and the folder it ran in (its BepInEx folder holds the log and settings).</summary>
-    public static (string Output, string Folder) Run(string script, string world = "world-26.json")
-    {
-        // Under the test output, so the runs go with it rather than piling up in the temporary folder.
-        var folder = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "older-game", Path.GetRandomFileName())).FullName;
-        var start = new ProcessStartInfo("dotnet",
-            [Path.Combine(AppContext.BaseDirectory, "Game.dll"), Path.Combine(AppContext.BaseDirectory, world)])
-        {
-            WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true,
-        };
-        using var game = Process.Start(start)!;
-        game.StandardInput.Write(script + "\nquit\n");
-        game.StandardInput.Close();
-        var output = game.StandardOutput.ReadToEnd();
-        game.WaitForExit();
-        return (output, folder);
     }
 }

@@ -154,10 +154,11 @@ public sealed partial class Records
     }
 
     /// <summary>X.P.PlayerTraining.ProgressReport: the attributes that rose and fell in the player's training,
-    /// once the role they are judged for is held as X.RoleMask.</summary>
+    /// once the role they are judged for is held as X.RoleMask; none where the game has no report this week.</summary>
     TypedValue ProgressReport(TypedValue owner, Func<string, TypedValue> held)
     {
-        if (owner.Get() is not Record training || !trainings.TryGetValue(training, out var player) || held("RoleMask") == null)
+        if (owner.Get() is not Record training || !trainings.TryGetValue(training, out var player) || !player.Report
+            || held("RoleMask") == null)
             return null;
         TypedValue Attributes(List<string> names) => List(names.Select(name => Value(Make(("Name", Value(name))))));
         return Value(Make(("IncreasedAttributes", Attributes(player.Rising)), ("DecreasedAttributes", Attributes(player.Falling))));

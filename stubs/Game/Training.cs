@@ -23,8 +23,6 @@ public sealed partial class Records
     /// <summary>The fields of the squad's side of the talks; called with the conversations' own.</summary>
     void AddTraining()
     {
-        data.Compute("ProgressReport", (owner, held) =>
-            owner.Get() is Record training && trainings.TryGetValue(training, out var player) && !player.Report ? null : ProgressReport(owner, held));
         data.Compute("ProgressReportSpeakTo", ReportSpeakTo);
     }
 
