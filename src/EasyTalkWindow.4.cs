@@ -404,9 +404,10 @@ namespace EasyTrainingTalks
 
         // Notes where the game's floating layer sits while a screen that shows one is up, for the
         // window to be kept under it when neither the game's static nor the window's screen leads
-        // to it.
+        // to it. Once noted, the screens are not searched again while the layer is still there.
         internal static void NoteFloatingLayer()
         {
+            if (NotedLayer() != null) return;
             var layer = FloatingRoot() ?? GameUi.Find(CytatecGame.FloatingLayerName);
             if (layer?.hierarchy.parent != null) floatingHolder = layer.hierarchy.parent;
         }

@@ -197,10 +197,10 @@ public sealed partial class Records
         {
             var ranked = Desk.Ranking.FirstOrDefault(r => r.Uid == uid);
             var cost = ranked?.ScoutCost ?? 0;
-            if (ranked is { InProgress: true })
-                Say($"[game] {name} is already being scouted");
-            else if (cost > Desk.Budget)
-                Say($"[game] no scout for {name}: {Money(cost)} is more than the {Money(Desk.Budget)} left");
+            // The game refuses what its own row refuses, with the row's reason.
+            var row = ScoutRow(uid);
+            if (row["Disabled"].AsString() == "True")
+                Say("[game] " + row["Text"].AsString());
             else
             {
                 if (ranked != null)
