@@ -207,9 +207,9 @@ internal static partial class EasyTalkWindow {
 		// Rows from the previous build are dropped before the new table registers its own.
 		blinking.Clear();
 		EasyTalkWindow.holdsEnded = holdsEnded;
-		// Counts only the kinds listed in TalkOrder. This total drives the header, the confirm
-		// label and the time estimate.
-		var talking = TalkOrder.Sum(kind => plan.Count(p => p.Kind == kind));
+		// Counts only the kinds listed in TalkOrder, less the rows left out, as Confirm holds them.
+		// This total drives the header, the confirm label and the time estimate.
+		var talking = TalkOrder.Sum(kind => plan.Count(p => p.Kind == kind && !leftOut.Contains(p.Player.Uid)));
 		var leftOutCount = plan.Count(p => leftOut.Contains(p.Player.Uid));
 		tagTeams = false;
 		linkNames = true;

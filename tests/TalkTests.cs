@@ -136,7 +136,8 @@ public class TalkTests
 
         game.Do("click 6.92");
         var lines = Dump(game);
-        Assert.Contains("Label \"8 players · 5 talks in this batch · 1 left out\"", lines);
+        Assert.Contains("Label \"8 players · 4 talks in this batch · 1 left out\"", lines);
+        Assert.Contains("Label \"Confirm 4 talks\"", lines);
         Assert.Equal("Label \"out\"", Row(game, "Samuel Idowu").Last());
 
         game.Do("hover ?");
