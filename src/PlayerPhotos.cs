@@ -253,7 +253,6 @@ internal static partial class PlayerPhotos
                 photo.Last = found;
                 if (texture != null) { photo.Shown!.image = texture; }
                 else if (sprite != null) { photo.Shown!.sprite = sprite; }
-                TellSize(texture);
 
                 if (IsGameCopy(texture) || steady >= SteadyChecks || checks >= MostChecks)
                 {
@@ -275,16 +274,6 @@ internal static partial class PlayerPhotos
     const float CheckEvery = 0.2f;
     const int SteadyChecks = 5;
     const int MostChecks = 30;
-
-    /// <summary>Logs the size of the first picture found beside the size the copy is rendered at,
-    /// once.</summary>
-    static void TellSize(Texture? texture)
-    {
-        if (toldSize || texture == null) { return; }
-        toldSize = true;
-        EasyTrainingTalksPlugin.Logger.LogInfo(
-            $"[EasyTalk] photos: pictures of {texture.width}x{texture.height}, copies rendered at {RenderSize}");
-    }
 
     /// <summary>Whether an element of the copy sits inside a fitter: an element of the markup, named
     /// a fitter by its type or a class, that sizes what it holds itself. Such an element is left to

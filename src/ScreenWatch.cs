@@ -159,34 +159,12 @@ static partial class ScreenWatch
         }
     }
 
-    // whether the panel manager has the three events under these names, each of the delegate type the
-    // handlers are made as; a game built otherwise has them under other names or types
+    // whether the panel manager has the three events under these names; a game built otherwise has
+    // them under other names
     private static bool PanelEventsMatch()
     {
-        return HasEvent("OnPanelReady", typeof(PanelManager.PanelReadyDelegate))
-            && HasEvent("OnPanelClosed", typeof(PanelManager.PanelClosedDelegate))
-            && HasEvent("OnNewHighestPanelAfterClosing", typeof(PanelManager.NewHighestPanelAfterClosingDelegate));
-    }
-
-    // an event, or a property or field the interop layer made of one, of that name and delegate type
-    private static bool HasEvent(string name, Type handler)
-    {
-        foreach (MemberInfo member in typeof(PanelManager).GetMember(name, BindingFlags.Public | BindingFlags.Instance))
-        {
-            Type type = member switch
-            {
-                EventInfo e => e.EventHandlerType,
-                PropertyInfo p => p.PropertyType,
-                FieldInfo f => f.FieldType,
-                _ => null,
-            };
-            if (type == handler)
-            {
-                return true;
-            }
-        }
-
-        return false;
+        return new[] { "OnPanelReady", "OnPanelClosed", "OnNewHighestPanelAfterClosing" }
+            .All(name => typeof(PanelManager).GetMember(name, BindingFlags.Public | BindingFlags.Instance).Length > 0);
     }
 
     private static void Changed()

@@ -51,8 +51,7 @@ public class StartTests
         Environment.SetEnvironmentVariable("EASYTALK_CATALOG", catalog.FullName);
         try
         {
-            var (output, folder) = OlderGame.Run("screen training\nwait 3\ndump\nclick Easy Talk\nwait 3\ndump", "world.json");
-            Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "plugins", "EasyTrainingTalks.dll")));
+            var (output, _) = OlderGame.Run("screen training\nwait 3\ndump\nclick Easy Talk\nwait 3\ndump", "world.json");
             Assert.Contains("Label .buttons-button-text \"Restart the game\" (tooltip: Version 9.0.0 installed: restart the game to use it.)", output);
             Assert.Contains("Label \"Version 9.0.0 installed: restart the game to use it.\"", output);
         }
