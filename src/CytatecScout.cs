@@ -564,9 +564,10 @@ internal static class CytatecScout
                     var leaves = Leaves(items);
                     // List names must match exactly, case included.
                     var label = leaves.Where(leaf => leaf.List == name).ToList();
+                    // A list the game does not offer for this player adds nothing.
                     if (label.Count == 0)
                     {
-                        Once(true);
+                        Once(false);
                         return;
                     }
 

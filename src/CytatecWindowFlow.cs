@@ -128,11 +128,11 @@ internal static class CytatecWindowFlow
             var clubs = read.Players.Select(p => p.Club).ToList();
             ClubCells.Learn(block, clubs);
             // A second try at the club cells two seconds on. The talk is redrawn only when that
-            // try learned at least one cell.
+            // try learned at least one cell and the list is still shown.
             GameData.After(2f, () =>
             {
-                // The talk may have moved on.
-                if (reading == read && EasyTalkWindow.IsOpen && ClubCells.Learn(block, clubs) > 0)
+                // The talk may have moved on, such as to a round's progress.
+                if (reading == read && listShown && EasyTalkWindow.IsOpen && ClubCells.Learn(block, clubs) > 0)
                 {
                     Show(texts);
                 }

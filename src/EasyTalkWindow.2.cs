@@ -64,12 +64,12 @@ static partial class EasyTalkWindow
         room.style.flexBasis = 0; room.style.minHeight = 0;
         room.style.overflow = Overflow.Hidden;
 
-        // Starts at -1 so the first real height always differs from it by more than a pixel.
-        float laidOutFor = -1f;
+        // Start at -1 so the first real size always differs from them by more than a pixel.
+        float laidOutFor = -1f, laidOutWidth = -1f;
 
-        // A table reaches for the height its window was given, so the work is
+        // A table reaches for the size its window was given, so the work is
         // redone whenever the room is laid out rather than once up front, and
-        // skipped while the height stays within a pixel of what it last did.
+        // skipped while the height and width stay within a pixel of what it last did.
         void divide(GeometryChangedEvent _)
         {
             // The 22 must stay equal to the header row's height set in TableHeaderRow.
@@ -77,10 +77,10 @@ static partial class EasyTalkWindow
             float width = room.layout.width;
             // Written as a negation so a NaN height, as before the first layout, is skipped along
             // with zero and negative ones.
-            if (!(height > 0) || Math.Abs(height - laidOutFor) < 1f) return;
+            if (!(height > 0) || (Math.Abs(height - laidOutFor) < 1f && Math.Abs(width - laidOutWidth) < 1f)) return;
             // Recorded before the rebuild, so a geometry change the rebuild itself causes returns
             // early instead of laying the table out again.
-            laidOutFor = height;
+            laidOutFor = height; laidOutWidth = width;
             try
             {
                 var (maxAreas, lineHeight) = ListLayout.Table(rows.Count, height, TableHeights, 3);

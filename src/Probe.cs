@@ -345,6 +345,9 @@ internal static class Probe
 
     static void OnTalk(SpeakToActionEvent e)
     {
+        if (!enabled)
+            return;
+
         try
         {
             // A clone is stored. The printed number is the talk's position in talks.

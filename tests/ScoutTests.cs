@@ -190,6 +190,15 @@ public class ScoutTests
         Assert.DoesNotContain("a scout watches", said);
         Assert.Equal(6000, game.World.Scouting.Budget);
         Assert.Equal(9, game.World.Scouting.Shortlists[1].Players.Count);
+
+        // A shortlist the game no longer offers after the window read its menus adds nobody.
+        game.Do("click Close");
+        game.Do("click #easytalk-cytatec");
+        game.Do("wait 7");
+        game.World.Scouting.Shortlists.RemoveAt(1);
+        game.Do("click Add all to shortlist");
+        game.Do("wait 3");
+        Assert.Contains("Label \"0 added to the shortlist \"Targets\" · Indefinitely · 9 could not be added\"", Dump(game).Select(l => l.Trim()));
     }
 
     /// <summary>The outcomes a scouting run reports for what the game's rows say, each sent nothing.</summary>
