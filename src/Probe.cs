@@ -364,7 +364,7 @@ internal static class Probe
 
     static void OnEventFromGame(EventFromPlugin e)
     {
-        if (!Recording)
+        if (!enabled || !Recording)
             return;
 
         // Events count toward the 400 limit even when describing them fails.
@@ -384,7 +384,7 @@ internal static class Probe
     {
         try
         {
-            if (!Recording)
+            if (!enabled || !Recording)
                 return;
 
             loggedThisRecording++;

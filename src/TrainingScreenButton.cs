@@ -845,6 +845,8 @@ internal static class TrainingScreenButton
 
         SquadReader.Read(fresh =>
         {
+          // A run begun meanwhile has made this reading old, and the next count reads the squad again.
+          if (keptDay != day) return;
           ShowCount(fresh);
           if (fresh == null) return;
           Keep(day);

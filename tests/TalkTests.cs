@@ -155,7 +155,14 @@ public class TalkTests
     [Fact]
     public void ConfirmTalksToEachPlayerAndTheSummaryShowsHowEachTookItThenAndLater()
     {
-        var game = Preview(1);
+        // The day's reading is over five seconds old, so the click shows it and reads the squad again; Confirm comes
+        // before that reading lands.
+        var game = Session.Start();
+        game.Do("key escape");
+        game.Do("screen training");
+        game.Do("wait 9");
+        game.Do("click Easy Talk");
+        game.Do("wait 0.1");
         var cfg = File.ReadAllText(Cfg);
         try
         {
@@ -174,8 +181,12 @@ public class TalkTests
                 Assert.Contains($"Label \"{took}\"", Row(game, name));
             Assert.Equal(6, game.World.Players.Count(p => p.Talked));
 
-            // Read again, the five are no longer offered a talk, and the run's summary is offered.
+            // The reading that landed during the run is not kept: the badge counts anew, with nothing left to say.
             game.Do("click Close");
+            game.Do("wait 3");
+            Assert.DoesNotMatch("buttons-button-text \"\\d+\"", game.Do("dump"));
+
+            // Read again, the five are no longer offered a talk, and the run's summary is offered.
             game.Do("click Easy Talk");
             game.Do("wait 3");
             lines = Dump(game);
