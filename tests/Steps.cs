@@ -20,13 +20,14 @@ internal static class Steps
 
     public static int Indent(string line) => line.Length - line.TrimStart().Length;
 
-    /// <summary>The game on the training screen with the preview open <paramref name="seconds"/> after the click.</summary>
-    public static Session Preview(float seconds)
+    /// <summary>The game on the training screen with the preview open <paramref name="seconds"/> after the click, which
+    /// comes <paramref name="shown"/> seconds after the screen shows.</summary>
+    public static Session Preview(float seconds, float shown = 3)
     {
         var game = Session.Start();
         game.Do("key escape");
         game.Do("screen training");
-        game.Do("wait 3");
+        game.Do($"wait {shown}");
         game.Do("click Easy Talk");
         game.Do($"wait {seconds}");
         return game;

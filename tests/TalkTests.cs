@@ -157,12 +157,7 @@ public class TalkTests
     {
         // The day's reading is over five seconds old, so the click shows it and reads the squad again; Confirm comes
         // before that reading lands.
-        var game = Session.Start();
-        game.Do("key escape");
-        game.Do("screen training");
-        game.Do("wait 9");
-        game.Do("click Easy Talk");
-        game.Do("wait 0.1");
+        var game = Preview(0.1f, shown: 9);
         var cfg = File.ReadAllText(Cfg);
         try
         {
