@@ -14,7 +14,6 @@ using FM.GamePlugin;
 using FM.UI;
 using Il2CppInterop.Runtime;
 using Il2CppGeneric = Il2CppSystem.Collections.Generic;
-using ISystemObject = Il2CppSystem.Object;
 
 namespace EasyTrainingTalks;
 
@@ -40,7 +39,7 @@ internal static class Probe
     static readonly List<TypedValue> windowItems = new List<TypedValue>();
     static readonly List<(uint Id, InteropReference? Target, TypedValue? Value)> gameEvents =
         new List<(uint, InteropReference?, TypedValue?)>();
-    static readonly List<ISystemObject> keepAlive = new List<ISystemObject>();
+    static readonly List<Il2CppSystem.Object> keepAlive = new List<Il2CppSystem.Object>();
     static readonly (string Label, string Path)[] PlayerFields =
     {
         ("uid", "P.UniqueId"),
@@ -262,7 +261,7 @@ internal static class Probe
                 break;
 
             case "nxgndo":
-                CytatecDo(int.Parse(parts[1]), parts.Length > 2 ? int.Parse(parts[2]) : (int?)null);
+                CytatecDo(int.Parse(parts[1]), parts.Length > 2 ? int.Parse(parts[2]) : null);
                 break;
 
             case "nxgnopen":
@@ -332,7 +331,7 @@ internal static class Probe
         // The Il2Cpp delegate type is taken from Register's last parameter, so the same code
         // covers both the one-argument form and a two-argument form whose first parameter is the
         // subsystem.
-        ISystemObject il2cpp = (ISystemObject)typeof(DelegateSupport).GetMethods()
+        Il2CppSystem.Object il2cpp = (Il2CppSystem.Object)typeof(DelegateSupport).GetMethods()
             .First(m => m.Name == "ConvertDelegate").MakeGenericMethod(parameters[^1].ParameterType).Invoke(null, new object[] { callback })!;
         // Every converted delegate stays referenced here for the rest of the session. Nothing here
         // removes one.
@@ -409,15 +408,15 @@ internal static class Probe
 
         foreach (Type type in assemblies.SelectMany(TypesOf).Where(t => t.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)).OrderBy(t => t.Name))
         {
-            MethodInfo? im = type.GetMethod("GetPropertiesInternal", BindingFlags.Public | BindingFlags.Static);
+            MethodInfo? propertiesOf = type.GetMethod("GetPropertiesInternal", BindingFlags.Public | BindingFlags.Static);
 
             // Listing stops after 60 matching types that have GetPropertiesInternal. Unlike in
             // Fields, an exception from the call ends the whole command.
-            if (im == null || counted++ >= 60)
+            if (propertiesOf == null || counted++ >= 60)
                 continue;
 
             var list = new Il2CppGeneric.List<PropertyID>();
-            im.Invoke(null, new object[] { list });
+            propertiesOf.Invoke(null, new object[] { list });
 
             MethodInfo? contextsOf = type.GetMethod("GetContextsInternal", BindingFlags.Public | BindingFlags.Static);
 
@@ -437,20 +436,20 @@ internal static class Probe
         var assemblies = AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => a.GetName().Name is "FM.UI" or "SI.Bindable" or "SI.Interop" or "SI.Core");
 
-        int scanned = 0;
+        int listed = 0;
 
         foreach (Type type in assemblies.SelectMany(TypesOf).OrderBy(t => t.Name))
         {
-            MethodInfo? im = type.GetMethod("GetPropertiesInternal", BindingFlags.Public | BindingFlags.Static);
+            MethodInfo? propertiesOf = type.GetMethod("GetPropertiesInternal", BindingFlags.Public | BindingFlags.Static);
 
-            if (im == null)
+            if (propertiesOf == null)
                 continue;
 
             var list = new Il2CppGeneric.List<PropertyID>();
 
             try
             {
-                im.Invoke(null, new object[] { list });
+                propertiesOf.Invoke(null, new object[] { list });
             }
             catch
             {
@@ -470,14 +469,14 @@ internal static class Probe
             Say("  " + type.Name + ": " + string.Join(", ", hits));
 
             // Only types with at least one matching field count toward the 300 limit.
-            if (++scanned >= 300)
+            if (++listed >= 300)
             {
                 Say("  (stopped at 300 types)");
                 return;
             }
         }
 
-        Say($"  fields done: {scanned} types");
+        Say($"  fields done: {listed} types");
     }
 
     static IEnumerable<Type> TypesOf(Assembly assembly)
@@ -558,19 +557,19 @@ internal static class Probe
         if (!row.TryGetValue(key, out TypedValue? value) || value == null)
             return "-";
 
-        Il2CppGeneric.List<TypedValue>? list = ((ISystemObject?)value.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>();
+        Il2CppGeneric.List<TypedValue>? list = value.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>();
 
         if (list == null)
             return "-";
 
         var parts = Enumerable.Range(0, list.Count)
-            .Select(i => ((ISystemObject?)list[i].Get())?.TryCast<Record>())
-            .Select(item => Plain(GameData.Field(item, "Name")?.AsString()) + " " + GameData.Field(item, "PropertyValue")?.AsString());
+            .Select(i => list[i].Get()?.TryCast<Record>())
+            .Select(item => Clipped(GameData.Field(item, "Name")?.AsString()) + " " + GameData.Field(item, "PropertyValue")?.AsString());
 
         return $"{list.Count}: {string.Join(", ", parts)}";
     }
 
-    static string Plain(string? text)
+    static string Clipped(string? text)
     {
         // Text over 60 characters is shortened to its last 30. Null shows as "?".
         return text is null ? "?" : text.Length > 60 ? text[^30..] : text;
@@ -698,7 +697,7 @@ internal static class Probe
 
         GameData.After(1f, () =>
         {
-            Il2CppGeneric.List<TypedValue>? list = ((ISystemObject?)squad?.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>();
+            Il2CppGeneric.List<TypedValue>? list = squad?.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>();
 
             if (list == null)
             {
@@ -708,10 +707,10 @@ internal static class Probe
 
             // The value passed on as the judge is the assistant manager or best coach when the
             // product name contains " 26", and the human otherwise.
-            TypedValue? owner = Application.productName.Contains(" 26") ? coach : human;
+            TypedValue? judge = Application.productName.Contains(" 26") ? coach : human;
 
             // Every item is copied with CreateCopyFrom before the list is handed on.
-            then(Enumerable.Range(0, list.Count).Select(i => TypedValue.CreateCopyFrom(list[i])).ToList(), owner, human, team);
+            then(Enumerable.Range(0, list.Count).Select(i => TypedValue.CreateCopyFrom(list[i])).ToList(), judge, human, team);
         });
     }
 
@@ -734,7 +733,7 @@ internal static class Probe
 
             Say("  " + Describe(value));
 
-            Il2CppGeneric.List<TypedValue>? list = ((ISystemObject?)value.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>();
+            Il2CppGeneric.List<TypedValue>? list = value.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>();
 
             // At most the first 40 items of a list are printed.
             for (int i = 0; list != null && i < list.Count && i < 40; i++)
@@ -836,7 +835,7 @@ internal static class Probe
             string text = value == null ? "" : Describe(value);
             Say($"window {where}: {(speakTo == null ? "" : Ref(speakTo) + " ")}{(text.Length > 700 ? text[..700] + "..." : text)}");
 
-            Il2CppGeneric.List<TypedValue>? items = value is { IsNull: false } ? ((ISystemObject?)value.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
+            Il2CppGeneric.List<TypedValue>? items = value is { IsNull: false } ? value.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
 
             if (items == null)
                 return;
@@ -878,7 +877,7 @@ internal static class Probe
 
         GameData.After(1f, () =>
         {
-            Il2CppGeneric.List<TypedValue>? list = actions is { IsNull: false } ? ((ISystemObject?)actions.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
+            Il2CppGeneric.List<TypedValue>? list = actions is { IsNull: false } ? actions.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
             Say($"  section {from}: {(list == null ? "no value" : $"list of {list.Count}")}");
 
             // At most 30 items per section are held and inspected.
@@ -902,7 +901,7 @@ internal static class Probe
                 {
                     Say($"    [{index}] action {Describe(id)}");
 
-                    Il2CppGeneric.List<TypedValue>? refs = data is { IsNull: false } ? ((ISystemObject?)data.Get())?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
+                    Il2CppGeneric.List<TypedValue>? refs = data is { IsNull: false } ? data.Get()?.TryCast<Il2CppGeneric.List<TypedValue>>() : null;
 
                     for (int j = 0; refs != null && j < refs.Count; j++)
                         Say($"      ref {j}: {Describe(refs[j])}");
@@ -930,7 +929,7 @@ internal static class Probe
 
     static SpeakToReference? FindSpeakTo(TypedValue? value)
     {
-        ISystemObject? o = value is { IsNull: false } ? value.Get() : null;
+        Il2CppSystem.Object? o = value is { IsNull: false } ? value.Get() : null;
 
         if (o is null)
             return null;
@@ -947,7 +946,7 @@ internal static class Probe
 
         if (o.TryCast<Record>() is { } record)
             foreach (var pair in record)
-                if (pair.Value?.IsNull == false && ((ISystemObject?)pair.Value.Get())?.TryCast<SpeakToReference>() is { } inside)
+                if (pair.Value?.IsNull == false && pair.Value.Get()?.TryCast<SpeakToReference>() is { } inside)
                     return inside;
 
         return null;
@@ -1078,7 +1077,7 @@ internal static class Probe
         BindingVariables? vars = element.TryCast<BindingVariables>();
         // Reached by reflection: through m_core if present, otherwise the object itself. Count and
         // Item are read the same way because the list type is only known at run time.
-        object? core = vars?.GetType().GetProperty("m_core")?.GetValue(vars) ?? (object?)vars;
+        object? core = vars?.GetType().GetProperty("m_core")?.GetValue(vars) ?? vars;
         object? list = core?.GetType().GetProperty("ReferenceVariables")?.GetGetMethod()?.Invoke(core, null);
         int count = list == null ? 0 : (int)list.GetType().GetProperty("Count")!.GetValue(list)!;
 
@@ -1099,8 +1098,8 @@ internal static class Probe
             return;
         }
 
-        VisualElement? headlines = GameUi.Descendants(block).FirstOrDefault(e => e.name == "newsHeadlineText");
-        Say("  headline \"" + (headlines == null ? "(none)" : GameUi.TextOf(headlines)) + "\"");
+        VisualElement? headline = GameUi.Descendants(block).FirstOrDefault(e => e.name == "newsHeadlineText");
+        Say("  headline \"" + (headline == null ? "(none)" : GameUi.TextOf(headline)) + "\"");
 
         VisualElement? primary = GameUi.Find(null, "buttons-button-primary-default");
         if (primary != null)
@@ -1208,17 +1207,17 @@ internal static class Probe
                 return;
             }
 
-            string o = "EasyTalk.Cytatec.A";
-            HoldNode(o + ".Records", records);
-            HoldNode(o + ".Human", human);
-            HoldNode(o + ".ID", TypedValue.Create((int)id));
-            HoldNode(o + ".G", game);
+            string scope = "EasyTalk.Cytatec.A";
+            HoldNode(scope + ".Records", records);
+            HoldNode(scope + ".Human", human);
+            HoldNode(scope + ".ID", TypedValue.Create((int)id));
+            HoldNode(scope + ".G", game);
 
             TypedValue? items = null;
-            GameData.Watch(o + ".G.Action.Items", v => items = v, 3f);
+            GameData.Watch(scope + ".G.Action.Items", v => items = v, 3f);
 
             TypedValue? reference = null;
-            GameData.Watch(o + ".G.Action", v => reference = v, 3f);
+            GameData.Watch(scope + ".G.Action", v => reference = v, 3f);
 
             GameData.After(2f, () =>
             {
@@ -1255,12 +1254,12 @@ internal static class Probe
             return;
         }
 
-        Record callback = cytatecAction.Answered[index];
+        Record item = cytatecAction.Answered[index];
 
         // A child index picks from the item's ChildList instead of the item itself.
         if (child.HasValue)
         {
-            var children = GameData.Records(GameData.Field(callback, "ChildList")).ToList();
+            var children = GameData.Records(GameData.Field(item, "ChildList")).ToList();
 
             if (child.Value < 0 || child.Value >= children.Count)
             {
@@ -1268,11 +1267,11 @@ internal static class Probe
                 return;
             }
 
-            callback = children[child.Value];
+            item = children[child.Value];
         }
 
-        (ScoutOutcome Outcome, string Reason) ran = CytatecScout.Run(cytatecAction.Id, cytatecAction.Reference!, callback);
-        Say($"  \"{GameData.Field(callback, "Text")?.AsString()}\": {ran.Outcome} {ran.Reason}");
+        (ScoutOutcome Outcome, string Reason) ran = CytatecScout.Run(cytatecAction.Id, cytatecAction.Reference!, item);
+        Say($"  \"{GameData.Field(item, "Text")?.AsString()}\": {ran.Outcome} {ran.Reason}");
     }
 
     static void CytatecCp()
@@ -1537,7 +1536,7 @@ internal static class Probe
         }
     }
 
-    static string? DescribeObject(ISystemObject? value, int depth = 0)
+    static string? DescribeObject(Il2CppSystem.Object? value, int depth = 0)
     {
         if (value is null)
             return null;
@@ -1596,7 +1595,7 @@ internal static class Probe
         {
             if (value.IsNull) return "null";
 
-            ISystemObject? o = value.Get();
+            Il2CppSystem.Object? o = value.Get();
 
             Il2CppGeneric.List<TypedValue>? list = o?.TryCast<Il2CppGeneric.List<TypedValue>>();
 
