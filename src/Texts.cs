@@ -200,7 +200,7 @@ namespace EasyTrainingTalks
         public string UnknownAnswer;
         public string Error;
 
-        private const string Resources = "EasyTrainingTalks.lang.";
+        private const string ResourcePrefix = "EasyTrainingTalks.lang.";
         private const string GameLanguagesKey = "GameLanguages";
         private const string BaseKey = "Base";
         private const string DecimalKey = "DecimalSeparator";
@@ -239,7 +239,7 @@ namespace EasyTrainingTalks
                 {
                     // Either the file name or, when it was not found yet, the language name
                     // appears in the message.
-                    problems.Add(((object)(file ?? language)) + " could not be read, English used: " + ex.GetType().Name + ": " + ex.Message);
+                    problems.Add((file ?? language) + " could not be read, English used: " + ex.GetType().Name + ": " + ex.Message);
                     shown = English;
                     // Clearing file makes the log line below report English rather than the file
                     // that failed.
@@ -404,7 +404,7 @@ namespace EasyTrainingTalks
                 // A lang-folder file wins over the embedded resource of the same name. Any read
                 // failure yields "", as if the file were empty.
                 if (File.Exists(own)) return File.ReadAllText(own);
-                using Stream stream = typeof(Texts).Assembly.GetManifestResourceStream(Resources + file + ".txt");
+                using Stream stream = typeof(Texts).Assembly.GetManifestResourceStream(ResourcePrefix + file + ".txt");
                 return stream == null ? "" : new StreamReader(stream).ReadToEnd();
             }
             catch { return ""; }
@@ -416,8 +416,8 @@ namespace EasyTrainingTalks
 
         private static IEnumerable<string> BuiltInFiles()
             => typeof(Texts).Assembly.GetManifestResourceNames()
-                .Where(name => name.StartsWith(Resources) && name.EndsWith(".txt"))
-                .Select(name => name.Substring(Resources.Length, name.Length - 4 - Resources.Length));
+                .Where(name => name.StartsWith(ResourcePrefix) && name.EndsWith(".txt"))
+                .Select(name => name.Substring(ResourcePrefix.Length, name.Length - 4 - ResourcePrefix.Length));
 
         private static List<string> OwnFiles()
         {
@@ -467,7 +467,7 @@ namespace EasyTrainingTalks
             Plural("french", 0, "one"); Plural("french", 2, "many"); Plural("", 0, "many"); Plural("", 1, "one");
             // Fewer than 19 built-in files means some were not embedded.
             if (BuiltInFiles().Count() < 19) problems.Add("only " + BuiltInFiles().Count() + " built-in languages");
-            foreach (var case_ in new[] { ("english", (string)null), ("English (UK)", (string)null),
+            foreach (var case_ in new[] { ("english", null), ("English (UK)", null),
                 ("english_us", "en-US"), ("portuguese", "pt-PT"), ("spanish", "es"),
                 ("spanish_latin_america", "es-419"), ("spanish_argentina", "es"), ("german", "de"),
                 ("chinese_simplified", "zh-Hans"), ("japanese", "ja") })

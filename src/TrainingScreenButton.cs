@@ -334,8 +334,7 @@ internal static class TrainingScreenButton
     var group = inbox.Group;
 
     // Negative margins keep the taller button from growing the row; it is then moved to sit level with the title.
-    var vacant = InboxButtonHeight - row.layout.height;
-    var down = vacant / 2;
+    var down = (InboxButtonHeight - row.layout.height) / 2;
     group.style.marginLeft = 20;
     group.style.marginTop = -down;
     group.style.marginBottom = -down;
@@ -440,7 +439,7 @@ internal static class TrainingScreenButton
   /// </summary>
   private static void MountTraining(VisualElement anchor)
   {
-    var (parent, afterAnchor) = PlaceFor(anchor);
+    var (parent, branch) = PlaceFor(anchor);
     if (parent == null) return;
 
     // A button of the game's already in that place is the model, so this one looks like the game's own.
@@ -453,11 +452,11 @@ internal static class TrainingScreenButton
     training.Group.style.marginLeft = 8;
     // Inserted one past the anchor's branch, so the branch keeps its index and what followed moves
     // one along.
-    parent.hierarchy.Insert(parent.hierarchy.IndexOf(afterAnchor) + 1, training.Group);
+    parent.hierarchy.Insert(parent.hierarchy.IndexOf(branch) + 1, training.Group);
     training.Anchor = anchor;
     nextCount = Math.Max(nextCount, Time.unscaledTime + CountAfterMount);
 
-    Report($"button placed in {GameUi.Describe(parent)} after {GameUi.Describe(afterAnchor)}, styled like "
+    Report($"button placed in {GameUi.Describe(parent)} after {GameUi.Describe(branch)}, styled like "
       + (model == null ? "nothing (own style)" : GameUi.Describe(model)));
   }
 
@@ -551,14 +550,14 @@ internal static class TrainingScreenButton
     // Three dots as the settings button's icon.
     for (var i = 0; i < 3; i++)
     {
-      var gap = new VisualElement { pickingMode = PickingMode.Ignore };
-      gap.style.width = 4;
-      gap.style.height = 4;
-      gap.style.marginLeft = i == 0 ? 0 : 3;
-      gap.style.backgroundColor = EasyTalkWindow.PinkButtons ? Color.white : new Color(0.85F, 0.87F, 0.90F);
-      gap.style.borderTopLeftRadius = gap.style.borderTopRightRadius = 2;
-      gap.style.borderBottomLeftRadius = gap.style.borderBottomRightRadius = 2;
-      settings.Add(gap);
+      var dot = new VisualElement { pickingMode = PickingMode.Ignore };
+      dot.style.width = 4;
+      dot.style.height = 4;
+      dot.style.marginLeft = i == 0 ? 0 : 3;
+      dot.style.backgroundColor = EasyTalkWindow.PinkButtons ? Color.white : new Color(0.85F, 0.87F, 0.90F);
+      dot.style.borderTopLeftRadius = dot.style.borderTopRightRadius = 2;
+      dot.style.borderBottomLeftRadius = dot.style.borderBottomRightRadius = 2;
+      settings.Add(dot);
     }
 
     group.Add(talk);
@@ -642,11 +641,11 @@ internal static class TrainingScreenButton
 
     // The handler is converted for the IL2CPP event. Exceptions are logged here and do not leave
     // the click.
-    button.clicked += DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((Action)(() =>
+    button.clicked += DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(() =>
     {
       try { onClick(); }
       catch (Exception e) { EasyTrainingTalksPlugin.Logger.LogError("[EasyTalk] " + e); }
-    }));
+    });
     return button;
   }
 
