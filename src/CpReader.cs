@@ -70,8 +70,8 @@ namespace EasyTrainingTalks {
 					// the CP sits at pointer - PersonBase + CpOffset, so with 648 and 614 it is 34
 					// bytes below the pointer. For example, pointer 0x10000 gives 0xFFDE. Only the
 					// difference of the two offsets matters.
-					byte[]? ca = read(pointer - build.PersonBase + build.CpOffset, 2);
-					int value = ca == null ? 0 : BitConverter.ToUInt16(ca, 0);
+					byte[]? cp = read(pointer - build.PersonBase + build.CpOffset, 2);
+					int value = cp == null ? 0 : BitConverter.ToUInt16(cp, 0);
 					// CP outside 1..200, or unreadable and so 0, is left out rather than stored.
 					// In the self-check, uid 7 with CP 250 is missing.
 					if(value is >= 1 and <= 200) found[BitConverter.ToUInt32(who, 0)] = value;
@@ -82,11 +82,11 @@ namespace EasyTrainingTalks {
 
 		// the persons with the highest CP in the table, best to worst by CP then CA. entries whose id does not read back
 		// are left out.
-		public static List<(int index, long pointer, int ca, int cp)> TopByCp(long rootAddress, CpBuild build, int count, Func<long, int, byte[]?> read) {
+		public static List<(int index, long uid, int ca, int cp)> TopByCp(long rootAddress, CpBuild build, int count, Func<long, int, byte[]?> read) {
 			List<(int index, long pointer, int ca, int cp)> candidates = new();
 			(long position, long count)? table = Table(rootAddress, read);
 			if (!table.HasValue)
-				return new List<(int index, long pointer, int ca, int cp)>();
+				return new List<(int index, long uid, int ca, int cp)>();
 			(long position, long total) = table.Value;
 			for(long start = 0; start < total; start += PointersPerBlock) {
 				int amount = (int)Math.Min(PointersPerBlock, total - start);
@@ -98,24 +98,23 @@ namespace EasyTrainingTalks {
 					if(pointer == 0) continue;
 					// this reads 4 bytes starting 2 below the CP: CA in the low 2 bytes, then CP.
 					// Pointer 0x10000 reads 0xFFDC..0xFFDF.
-					byte[]? overs = read(pointer - build.PersonBase + build.CpOffset - 2, 4);
-					if(overs == null) continue;
-					int ca = BitConverter.ToUInt16(overs, 0);
-					int cp = BitConverter.ToUInt16(overs, 2);
+					byte[]? caAndCp = read(pointer - build.PersonBase + build.CpOffset - 2, 4);
+					if(caAndCp == null) continue;
+					int ca = BitConverter.ToUInt16(caAndCp, 0);
+					int cp = BitConverter.ToUInt16(caAndCp, 2);
 					if(ca is >= 1 and <= 200 && cp is >= 1 and <= 200)
 						candidates.Add(((int)(start + index), pointer, ca, cp));
 				}
 			}
 			// uids are read only for the top count entries. Any that read back as zero or
-			// unreadable are dropped, so fewer than count may return. The second field then holds
-			// the uid, not the pointer.
+			// unreadable are dropped, so fewer than count may return.
 			return candidates.OrderByDescending(p => p.cp).ThenByDescending(p => p.ca).Take(count)
 				.Select(p => { byte[]? who = read(p.pointer + UidOffset, 4); return (p.index, who == null ? 0L : BitConverter.ToUInt32(who, 0), p.ca, p.cp); })
 				.Where(p => p.Item2 != 0).ToList();
 		}
 
 		// over the game's own memory, found through its loaded game_plugin.dll. on a mac one gets null.
-		public static List<(int index, long pointer, int ca, int cp)> TopByCpFromGame(int count) {
+		public static List<(int index, long uid, int ca, int cp)> TopByCpFromGame(int count) {
 			if(FMActionLink.Mac.MacOS.Running) return null;
 			try {
 				IntPtr module = GetModuleHandleW("game_plugin.dll");
@@ -226,7 +225,7 @@ namespace EasyTrainingTalks {
 			Check("store 27.1.0", () => Equal("FM27 store 27.1.0", BuildBySize(395449344)?.PersonsRva, 88059376L));
 			Check("steam 27.1.0", () => Equal("FM27 Steam 27.1.0", BuildBySize(410993112)?.PersonsRva, 92780576L));
 			Check("top by CP", () => Equal("top by CP: index, uid, CA, CP",
-				string.Join(",", TopByCp(0x1000, build, 5, (a, l) => Slice(memory, a, l)).Select(p => $"{p.index}:{p.pointer}:{p.ca}:{p.cp}")),
+				string.Join(",", TopByCp(0x1000, build, 5, (a, l) => Slice(memory, a, l)).Select(p => $"{p.index}:{p.uid}:{p.ca}:{p.cp}")),
 				"0:19306549:120:195,1:42:140:150"));
 			Check("top by CP count", () => Equal("top by CP: at most count",
 				TopByCp(0x1000, build, 1, (a, l) => Slice(memory, a, l)).Count, 1));

@@ -205,6 +205,6 @@ sealed class CytatecPlayer
     };
     public CytatecPlayer WithScouting() { var p = With(Rank); p.Scouting = true; return p; }
     public CytatecPlayer WithRank(int rank) => With(rank);
-    public CytatecPlayer WithPrice(long price, bool costly, bool scouting = false)
-    { var p = With(Rank); p.Price = price; p.Costly = costly; p.InProgress = scouting; return p; }
+    public CytatecPlayer WithPrice(long price, bool costly, bool inProgress = false)
+    { var p = With(Rank); p.Price = price; p.Costly = costly; p.InProgress = inProgress; return p; }
 }

@@ -95,7 +95,7 @@ internal static class CytatecRules
     public static List<CytatecPlayer> TestList(
         IReadOnlyList<CytatecPlayer> read, IReadOnlyDictionary<long, int> ca, int listed)
         => read
-            .Where(p => p.Age is >= GemOutsideCytatecTop and <= 19)
+            .Where(p => p.Age is >= 15 and <= 19)
             .OrderByDescending(p => p.Cp ?? 0)
             .Take(listed)
             .OrderByDescending(p => ca.GetValueOrDefault(p.Uid))
@@ -218,10 +218,10 @@ internal static class CytatecRules
         {
             var priced = list.Select(p => p.Rank switch
             {
-                1 => p.WithPrice(2100, costly: true, scouting: false),
-                8 => p.WithPrice(0, costly: false, scouting: true),
-                30 => p.WithPrice(0, costly: false, scouting: false),
-                _ => p.WithPrice(2200, costly: true, scouting: false),
+                1 => p.WithPrice(2100, costly: true, inProgress: false),
+                8 => p.WithPrice(0, costly: false, inProgress: true),
+                30 => p.WithPrice(0, costly: false, inProgress: false),
+                _ => p.WithPrice(2200, costly: true, inProgress: false),
             }).ToList();
 
             Check("prices: being scouted never ticked",

@@ -182,7 +182,7 @@ internal static class CytatecScout
 
                 try
                 {
-                    ReadAction($"EasyTalk.Price{n}.{i}", 1467054661u, person, game()!, human()!, (items, reference) =>
+                    ReadAction($"EasyTalk.Price{n}.{i}", CytatecGame.ScoutAction, person, game()!, human()!, (items, reference) =>
                     {
                         try
                         {
@@ -226,9 +226,9 @@ internal static class CytatecScout
                 var actionData = GameData.AsRecord(GameData.Field(display, "ActionData"));
                 var label = GameData.Field(display, "Text")?.AsString();
                 // A row carrying this code is a leaf, so its children are not walked.
-                if (GameData.Number(GameData.Field(actionData, "1818719336")) is { } code)
+                if (GameData.Number(GameData.Field(actionData, CytatecGame.ShortlistDurationField)) is { } code)
                 {
-                    var listField = GameData.Field(actionData, "1936223853");
+                    var listField = GameData.Field(actionData, CytatecGame.ShortlistNameField);
                     // The row's own list field wins, then the name inherited from the enclosing
                     // branch. An empty string is used when neither exists.
                     found.Add(new ShortlistLeaf { Item = display, List = listField == null ? listName ?? "" : listField.AsString() ?? "", Code = code, Words = label });
@@ -305,7 +305,7 @@ internal static class CytatecScout
                 }
                 try
                 {
-                    ReadAction($"EasyTalk.Menu{n}.{i}", 1097488485u, person, game()!, human()!,
+                    ReadAction($"EasyTalk.Menu{n}.{i}", CytatecGame.ShortlistAction, person, game()!, human()!,
                         (items, _) =>
                         {
                             try
@@ -427,7 +427,7 @@ internal static class CytatecScout
                 return;
             }
 
-            ReadAction($"EasyTalk.Scout{n}.{i}", 1467054661u, person, game()!, human()!, (items, reference) =>
+            ReadAction($"EasyTalk.Scout{n}.{i}", CytatecGame.ScoutAction, person, game()!, human()!, (items, reference) =>
             {
                 try
                 {
@@ -444,7 +444,7 @@ internal static class CytatecScout
                         return;
                     }
 
-                    var (outcome, reason) = CytatecScout.Run(1467054661u, offer.Reference, offer.Item);
+                    var (outcome, reason) = CytatecScout.Run(CytatecGame.ScoutAction, offer.Reference, offer.Item);
                     Report(outcome, reason);
                 }
                 catch (Exception e)
@@ -509,12 +509,12 @@ internal static class CytatecScout
                 var gate = list[0];
                 // When no row is enabled, the first row decides: its in-progress field at 1 means
                 // AlreadyScouting and anything else means Error. Its text becomes the reason.
-                return new Offer(null, reference, GameData.Number(GameData.Field(GameData.AsRecord(GameData.Field(gate, "ActionData")), "1097618243")) == 1 ? ScoutOutcome.AlreadyScouting : ScoutOutcome.Error, GameData.Field(gate, "Text")?.AsString(), 0, false, null);
+                return new Offer(null, reference, GameData.Number(GameData.Field(GameData.AsRecord(GameData.Field(gate, "ActionData")), CytatecGame.ScoutInProgressField)) == 1 ? ScoutOutcome.AlreadyScouting : ScoutOutcome.Error, GameData.Field(gate, "Text")?.AsString(), 0, false, null);
             }
 
             var actionData = GameData.AsRecord(GameData.Field(item, "ActionData"));
             // A missing cost field reads as 0.
-            var cost = GameData.Number(GameData.Field(actionData, "1131299171")) ?? 0;
+            var cost = GameData.Number(GameData.Field(actionData, CytatecGame.ScoutCostField)) ?? 0;
             var dialog = GameData.AsRecord(GameData.Field(actionData, "ConfirmationDialogData"));
             // Takes the last non-blank trimmed line of the dialog text. For example, "Send
             // scout?\n  Fee applies  \n\n" gives "Fee applies". It is null when there is no dialog
@@ -551,7 +551,7 @@ internal static class CytatecScout
 
         try
         {
-            ReadAction(scope, 1097488485u, person, game, human, (items, reference) =>
+            ReadAction(scope, CytatecGame.ShortlistAction, person, game, human, (items, reference) =>
             {
                 try
                 {
@@ -563,9 +563,9 @@ internal static class CytatecScout
 
                     var leaves = Leaves(items);
                     // List names must match exactly, case included.
-                    var label = leaves.Where(leaf => leaf.List == name).ToList();
+                    var onList = leaves.Where(leaf => leaf.List == name).ToList();
                     // A list the game does not offer for this player adds nothing.
-                    if (label.Count == 0)
+                    if (onList.Count == 0)
                     {
                         Once(false);
                         return;
@@ -573,8 +573,8 @@ internal static class CytatecScout
 
                     // Prefers the row with the requested code, then the row coded 0, then the
                     // list's first row.
-                    var leaf = label.FirstOrDefault(l => l.Code == code) ?? label.FirstOrDefault(l => l.Code == 0) ?? label[0];
-                    var (outcome, reason) = CytatecScout.Run(1097488485u, reference, leaf.Item);
+                    var leaf = onList.FirstOrDefault(l => l.Code == code) ?? onList.FirstOrDefault(l => l.Code == 0) ?? onList[0];
+                    var (outcome, reason) = CytatecScout.Run(CytatecGame.ShortlistAction, reference, leaf.Item);
                     if (outcome != ScoutOutcome.Sent)
                         EasyTrainingTalksPlugin.Logger.LogWarning($"[EasyTalk] CYTATEC shortlist: {outcome} {reason}");
 

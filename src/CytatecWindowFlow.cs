@@ -50,7 +50,7 @@ internal static class CytatecWindowFlow
 
     /// <summary>Opens the CYTATEC talk for the page the caller block is open on.</summary>
     public static void Open(VisualElement block) =>
-        Open(block, block, where => CytatecReader.Read(block, where));
+        Open(block, block, done => CytatecReader.Read(block, done));
 
     /// <summary>
     /// Opens the talk over the first kept page that is on a panel, with the players
@@ -181,7 +181,7 @@ internal static class CytatecWindowFlow
                 else if (offer.Blocked == ScoutOutcome.AlreadyScouting)
                 {
                     // Already being scouted, so it costs nothing.
-                    read.Players[i] = read.Players[i].WithPrice(0, costly: false, scouting: true);
+                    read.Players[i] = read.Players[i].WithPrice(0, costly: false, inProgress: true);
                 }
                 // An empty sentence leaves it null, so a later row can still set it.
                 priceSentence ??= string.IsNullOrEmpty(offer.CostSentence) ? null : offer.CostSentence;
@@ -439,7 +439,7 @@ internal static class CytatecWindowFlow
     /// Goes through the queue one row at a time, showing the progress with a Stop of
     /// its own, and ends with the summary of the outcomes that came back.
     /// </summary>
-    private static void Send(Texts texts, List<(CytatecPlayer Player, TypedValue? Item)> queue, bool skipCostly, string? shortlist, bool listOnly)
+    private static void Send(Texts texts, List<(CytatecPlayer Player, TypedValue? Person)> queue, bool skipCostly, string? shortlist, bool listOnly)
     {
         // With nothing to send, the list is drawn again instead of a progress view.
         if (queue.Count == 0)
