@@ -348,9 +348,9 @@ internal static class SquadReader
             // Rows without an id are skipped. A player listed by two teams keeps only his first
             // row.
             if (GameData.Number(row.Uid) is not { } uid || !uids.Add(uid)) continue;
-            Record copies = GameData.AsRecord(GameData.Field(GameData.AsRecord(row.Actions), "Actions"));
-            TypedValue praise = Fm27 ? OfferedConversation(row.PraiseItems) : Talks.ConversationOf(Talks.FindAction(copies, 1800548932u));
-            TypedValue criticism = Fm27 ? OfferedConversation(row.CriticismItems) : Talks.ConversationOf(Talks.FindAction(copies, 544892514u));
+            Record actions = GameData.AsRecord(GameData.Field(GameData.AsRecord(row.Actions), "Actions"));
+            TypedValue praise = Fm27 ? OfferedConversation(row.PraiseItems) : Talks.ConversationOf(Talks.FindAction(actions, Talks.PraiseAction));
+            TypedValue criticism = Fm27 ? OfferedConversation(row.CriticismItems) : Talks.ConversationOf(Talks.FindAction(actions, Talks.CriticiseAction));
             List<string> up = AttributeNames(row.Rises), down = AttributeNames(row.Falls);
 
             // The fourth argument is true only when both conversations were found. The last is
@@ -390,11 +390,11 @@ internal static class SquadReader
                 $"{rows.Count(r => GameData.Records(items(r)).Any(item => GameData.IsTrue(GameData.Field(item, "Disabled"))))} with a disabled item, " +
                 $"{rows.Count(r => OfferedConversation(items(r)) != null)} offered";
 
-            string related = $"talks the game offers to {rows.Count} players: praise {Offers(r => r.PraiseItems)}; " +
+            string offersNote = $"talks the game offers to {rows.Count} players: praise {Offers(r => r.PraiseItems)}; " +
                 $"criticism {Offers(r => r.CriticismItems)}";
             // This is logged only when the counts differ from the previous read.
-            if (related != lastOffers) EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] {related}");
-            lastOffers = related;
+            if (offersNote != lastOffers) EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] {offersNote}");
+            lastOffers = offersNote;
         }
 
         return reading;

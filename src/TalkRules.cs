@@ -38,23 +38,23 @@ internal static class TalkRules
 
         // Tested before the criticism cutoff, so if the cutoffs overlapped a rating would be
         // praised. CutoffsFit keeps criticiseUpTo strictly below praiseFrom.
-        var climbing = rating >= settings.PraiseFrom;
+        var reachesPraise = rating >= settings.PraiseFrom;
 
         // The rating decides the tone first: a high rating is praised and a low one criticised.
         // The development wins only when it has gone further past its own cutoff.
-        if (settings.RatingTalks && (climbing || rating <= settings.CriticiseUpTo))
+        if (settings.RatingTalks && (reachesPraise || rating <= settings.CriticiseUpTo))
         {
             // The distance is taken from whichever cutoff the rating crossed. With praise from 8,
             // a 9,00 is 1/8 = 0,125 past it, so 6 rises over a cutoff of 5 (0,2 past) win, and 5
             // rises (0 past) do not.
-            var pastRating = Past(rating, climbing ? settings.PraiseFrom : settings.CriticiseUpTo);
+            var pastRating = Past(rating, reachesPraise ? settings.PraiseFrom : settings.CriticiseUpTo);
 
             // hasSignal and hasWarning never both hold: one needs more rises than falls, the other
             // more falls than rises. The test is strict, so an equal distance keeps the rating
             // talk: 9,60 over 8 and 6 rises over 5 are both 0,2 past.
             if (hasSignal && Past(player.Rises, settings.RisesForPraise) > pastRating) return TalkKind.PraiseDevelopment;
             if (hasWarning && Past(player.Falls, settings.FallsForCriticism) > pastRating) return TalkKind.CriticiseDevelopment;
-            return climbing ? TalkKind.PraiseRating : TalkKind.CriticiseRating;
+            return reachesPraise ? TalkKind.PraiseRating : TalkKind.CriticiseRating;
         }
 
         // Reached with a rating between the cutoffs or with rating talks off. The development
@@ -133,10 +133,10 @@ internal static class TalkRules
         // opening options the self-check dialog starts from, and ChooseReply never returns them.
         return kind switch
         {
-            TalkKind.PraiseDevelopment => 1751,
-            TalkKind.PraiseRating => 1750,
-            TalkKind.CriticiseRating => 1250,
-            TalkKind.CriticiseDevelopment => 1251,
+            TalkKind.PraiseDevelopment => Talks.PraiseDevelopment,
+            TalkKind.PraiseRating => Talks.PraiseRating,
+            TalkKind.CriticiseRating => Talks.CriticiseRating,
+            TalkKind.CriticiseDevelopment => Talks.CriticiseDevelopment,
             _ => throw new ArgumentOutOfRangeException(nameof(kind))
         };
     }
@@ -258,14 +258,14 @@ internal static class TalkRules
             TalkKind.CriticiseRating, stricter);
 
         // Rises against a low rating under the same rule
-        var case6 = new TalkSettings(8.0, 7.9, 5, 3, true, true);
+        var stricterWithRises = new TalkSettings(8.0, 7.9, 5, 3, true, true);
         // 7,20 is about 0,089 under, while 17 rises are 12/5 = 2,4 past.
         Check("Wilson: rises far past theirs, praise development", 7.2, true, 17, 0,
-            TalkKind.PraiseDevelopment, case6);
+            TalkKind.PraiseDevelopment, stricterWithRises);
         Check("Gashi: rises far past theirs, praise development", 7.1, true, 12, 0,
-            TalkKind.PraiseDevelopment, case6);
+            TalkKind.PraiseDevelopment, stricterWithRises);
         Check("rises just at their cutoff: criticise the training", 7.2, true, 5, 0,
-            TalkKind.CriticiseRating, case6);
+            TalkKind.CriticiseRating, stricterWithRises);
 
         // With the rating talks off, only the development decides
         var development = defaults with { RatingTalks = false };
@@ -285,7 +285,7 @@ internal static class TalkRules
         Check("the same under a cutoff of 6,51", 6.505, true, 0, 0, TalkKind.CriticiseRating,
             defaults with { CriticiseUpTo = 6.51 });
 
-        var grid = new Texts();
+        var texts = new Texts();
         var differs = 0;
         // From 1005 to 9995 in steps of 10 gives 900 ratings, each ending in 5 at the third
         // decimal (1,005, 1,015 …). These are the halves where rounding can go either way, and
@@ -296,7 +296,7 @@ internal static class TalkRules
             var rating = double.Parse($"{mils / 1000}.{mils % 1000:000}",
                 CultureInfo.InvariantCulture);
             if (Shown(rating) !=
-                double.Parse(grid.Rating(rating), CultureInfo.InvariantCulture))
+                double.Parse(texts.Rating(rating), CultureInfo.InvariantCulture))
                 differs++;
         }
 
@@ -524,10 +524,10 @@ internal static class TalkRules
 
         // A team without its own follows the main ones
 
-        var inherited = TeamCutoffs.Parse("18=6.8;6.3;4;3|29=6.5;6;3;3");
-        CheckGrid("parsed teams", inherited.Count, 2);
-        CheckGrid("U20 praise", inherited.GetValueOrDefault(18)!.PraiseFrom, 6.8);
-        CheckGrid("written back", new TeamCutoffs(def, inherited).Serialize(), "18=6.8;6.3;4;3|29=6.5;6;3;3");
+        var own = TeamCutoffs.Parse("18=6.8;6.3;4;3|29=6.5;6;3;3");
+        CheckGrid("parsed teams", own.Count, 2);
+        CheckGrid("U20 praise", own.GetValueOrDefault(18)!.PraiseFrom, 6.8);
+        CheckGrid("written back", new TeamCutoffs(def, own).Serialize(), "18=6.8;6.3;4;3|29=6.5;6;3;3");
         // "x" has no key, 18 criticises above its praise cutoff, and 20 uses a comma decimal. Only
         // 19 survives.
         CheckGrid("broken parts dropped", TeamCutoffs.Parse("x|18=7;8;1;1|19=6.5;6.0;3;3|20=6,5;6;3;3").Count, 1);
@@ -549,7 +549,7 @@ internal static class TalkRules
         CheckGrid("a switch neither 0 nor 1: dropped", TeamCutoffs.Parse("18=6.8;6.3;3;3;2;1").Count, 0);
         CheckGrid("five values: dropped", TeamCutoffs.Parse("18=6.8;6.3;4;3;1").Count, 0);
 
-        var set = new TeamCutoffs(def, inherited);
+        var set = new TeamCutoffs(def, own);
         CheckGrid("own team: main", set.For(teams[0]), def);
         CheckGrid("U20: its own", set.For(teams[1]).CriticiseUpTo, 6.3);
         CheckGrid("a team without its own: main", set.For(new SquadTeam(21, "Sub-23", "S-23", false)), def);

@@ -70,18 +70,18 @@ internal sealed class TeamCutoffs
             if (fields.Length is not (4 or 6)
                 || !double.TryParse(fields[0], System.Globalization.NumberStyles.Float, culture, out var praiseFrom)
                 || !double.TryParse(fields[1], System.Globalization.NumberStyles.Float, culture, out var criticiseUpTo)
-                || !int.TryParse(fields[2], out var needed) || !int.TryParse(fields[3], out var falling))
+                || !int.TryParse(fields[2], out var rises) || !int.TryParse(fields[3], out var falls))
                 continue;
             // Four fields mean both rules are on, which matches what Serialize leaves out.
             var rules = fields.Length == 6 ? fields[4..] : new[] { "1", "1" };
             if (rules.Any(value => value != "0" && value != "1"))
                 continue;
             // Rises and falls needed must lie in 0 to 30 inclusive.
-            if (!TalkRules.CutoffsFit(praiseFrom, criticiseUpTo) || needed is < 0 or > 30 || falling is < 0 or > 30)
+            if (!TalkRules.CutoffsFit(praiseFrom, criticiseUpTo) || rises is < 0 or > 30 || falls is < 0 or > 30)
                 continue;
             // Rounding to two places matches what Serialize writes. A repeated key keeps the later
             // entry.
-            parsed[type] = new TalkSettings(Math.Round(praiseFrom, 2), Math.Round(criticiseUpTo, 2), needed, falling,
+            parsed[type] = new TalkSettings(Math.Round(praiseFrom, 2), Math.Round(criticiseUpTo, 2), rises, falls,
                 rules[0] == "1", rules[1] == "1");
         }
 
