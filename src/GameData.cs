@@ -39,7 +39,7 @@ internal static class GameData
             // Walking backwards keeps RemoveAt from shifting entries not yet checked, and it
             // leaves due in reverse order of registration.
             for (var i = timers.Count - 1; i >= 0; i--)
-                if (now >= timers[i].drop)
+                if (now >= timers[i].dueAt)
                 {
                     (due ??= new List<Action>()).Add(timers[i].act);
                     timers.RemoveAt(i);
@@ -191,7 +191,7 @@ internal static class GameData
 
     /// <summary>Runs the action on the first tick after <paramref name="seconds"/> have passed.</summary>
     public static void After(float seconds, Action act) => timers.Add((Time.unscaledTime + seconds, act));
-    private static readonly List<(float drop, Action act)> timers = new();
+    private static readonly List<(float dueAt, Action act)> timers = new();
     private static readonly Dictionary<uint, string> fieldNames = new();
 
     public static string FieldName(uint id)

@@ -8,7 +8,6 @@ using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UIElement = UnityEngine.UIElements.VisualElement;
 
 namespace EasyTrainingTalks;
 
@@ -303,7 +302,7 @@ internal static partial class PlayerPhotos
         search.steady = 0;
         // The first check is delayed rather than run now, while the frame has only just been
         // attached.
-        GameData.After(0.1f, new System.Action(search.Check));
+        GameData.After(0.1f, search.Check);
     }
 
     /// <summary>Whether the texture is one the game's UI made: its name starts with
@@ -314,7 +313,7 @@ internal static partial class PlayerPhotos
     /// <summary>The first picture found in the element's tree: an image's texture or
     /// sprite, or else a background's texture, render texture or sprite. Returned as a
     /// texture or a sprite; both are null when there is none.</summary>
-    internal static (Texture? Texture, Sprite? Sprite) PictureOf(UIElement root)
+    internal static (Texture? Texture, Sprite? Sprite) PictureOf(VisualElement root)
     {
         foreach (var element in GameUi.Descendants(root))
         {

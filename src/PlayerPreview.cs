@@ -99,13 +99,13 @@ internal static class PlayerPreview
         if (usings == null || depth > 3) return true;
         var aliases = new List<string>();
         for (int i = 0; i < usings.Count; i++) aliases.Add(usings[i].alias);
-        foreach (var _ in aliases)
+        foreach (var alias in aliases)
         {
-            if (asset.ResolveTemplate(_) != null) continue;
+            if (asset.ResolveTemplate(alias) != null) continue;
             VisualTreeAsset nested = null;
             foreach (var candidate in Resources.FindObjectsOfTypeAll(Il2CppType.Of<VisualTreeAsset>()))
             {
-                if (candidate.name != _) continue;
+                if (candidate.name != alias) continue;
                 nested = candidate.TryCast<VisualTreeAsset>();
                 break;
             }
@@ -113,12 +113,12 @@ internal static class PlayerPreview
             // chain.
             if (nested == null || !ResolveNested(nested, depth + 1))
             {
-                EasyTrainingTalksPlugin.Logger.LogWarning($"[EasyTalk] preview: {asset.name} uses {_}, not among the loaded assets: no preview");
+                EasyTrainingTalksPlugin.Logger.LogWarning($"[EasyTalk] preview: {asset.name} uses {alias}, not among the loaded assets: no preview");
                 return false;
             }
 
-            nestedByAlias[_] = nested;
-            EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] preview: {asset.name} uses {_}, cloned from the loaded asset after each Instantiate");
+            nestedByAlias[alias] = nested;
+            EasyTrainingTalksPlugin.Logger.LogInfo($"[EasyTalk] preview: {asset.name} uses {alias}, cloned from the loaded asset after each Instantiate");
         }
         return true;
     }
@@ -210,7 +210,7 @@ internal static class PlayerPreview
             var scopeNode = GameData.Hold(scope, person);
             nodes.Add(scopeNode);
             // The person is also held under each parameter name the template may read.
-            foreach (var _ in ParameterNames) nodes.Add(GameData.Hold($"{scope}.{_}", person));
+            foreach (var parameter in ParameterNames) nodes.Add(GameData.Hold($"{scope}.{parameter}", person));
             var window = generation;
             // The team can arrive up to 3 s later. If Release ran in between, no node is held,
             // because nothing would free it.
