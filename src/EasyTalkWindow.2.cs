@@ -23,7 +23,7 @@ static partial class EasyTalkWindow
         VisualElement criticise = Tag(t.Rating(s.CriticiseUpTo), false);
         // Dimmed while it has no effect on the list, and at full strength once
         // turned on.
-        praise.style.opacity = criticise.style.opacity = s.RatingTalks ? 1f : BlinkStep;
+        praise.style.opacity = criticise.style.opacity = s.RatingTalks ? 1f : 0.35f;
         Line(lane, 4, name, praise, criticise);
         VisualElement line = Text(DevelopmentText(t, s), TinyText, Muted);
         line.style.marginTop = 1f;
@@ -50,7 +50,7 @@ static partial class EasyTalkWindow
         return $"{string.Format(t.DevelopmentLine, rising ?? t.Off, falling ?? t.Off)}{(s.RatingTalks ? "" : $" · {t.RatingOff}")}";
     }
 
-    static VisualElement TalkTable(Texts t, List<(SquadPlayer player, TalkKind kind)> rows, bool showTeams, IReadOnlyCollection<long> leftOut, Action<long> toggleLeftOut, string empty, IReadOnlyDictionary<long, TalkRunner.Outcome>? outcomes = null, Action<long>? switchKind = null, IReadOnlyDictionary<long, (TalkKind kind, float alpha)>? held = null)
+    static VisualElement TalkTable(Texts t, List<(SquadPlayer player, TalkKind kind)> rows, bool showTeams, IReadOnlyCollection<long> leftOut, Action<long> toggleLeftOut, string empty, IReadOnlyDictionary<long, TalkRunner.Outcome>? outcomes = null, Action<long>? switchKind = null, IReadOnlyDictionary<long, (TalkKind kind, float fadesAt)>? held = null)
     {
         VisualElement card = Card();
         Pad(card, 6, 12, 6, 12);
@@ -65,25 +65,24 @@ static partial class EasyTalkWindow
         room.style.overflow = Overflow.Hidden;
 
         // Start at -1 so the first real size always differs from them by more than a pixel.
-        float laidOutFor = -1f, laidOutWidth = -1f;
+        float laidOutHeight = -1f, laidOutWidth = -1f;
 
         // A table reaches for the size its window was given, so the work is
         // redone whenever the room is laid out rather than once up front, and
         // skipped while the height and width stay within a pixel of what it last did.
         void divide(GeometryChangedEvent _)
         {
-            // The 22 must stay equal to the header row's height set in TableHeaderRow.
-            float height = room.layout.height - 22f;   // less the header row
+            float height = room.layout.height - TableHeader;   // less the header row
             float width = room.layout.width;
             // Written as a negation so a NaN height, as before the first layout, is skipped along
             // with zero and negative ones.
-            if (!(height > 0) || (Math.Abs(height - laidOutFor) < 1f && Math.Abs(width - laidOutWidth) < 1f)) return;
+            if (!(height > 0) || (Math.Abs(height - laidOutHeight) < 1f && Math.Abs(width - laidOutWidth) < 1f)) return;
             // Recorded before the rebuild, so a geometry change the rebuild itself causes returns
             // early instead of laying the table out again.
-            laidOutFor = height; laidOutWidth = width;
+            laidOutHeight = height; laidOutWidth = width;
             try
             {
-                var (maxAreas, lineHeight) = ListLayout.Table(rows.Count, height, TableHeights, 3);
+                var (maxAreas, lineHeight) = ListLayout.Table(rows.Count, height, TableHeights, MaxColumns);
                 // At least one line per area, even when the height is less than one line; rows
                 // that fit nowhere come back in left.
                 List<int> areas = ListLayout.Spread(rows.Count, Math.Max(1, (int)(height / lineHeight)), maxAreas, out int left);
@@ -115,8 +114,8 @@ static partial class EasyTalkWindow
                         TalkReaction? reaction = outcomes == null ? null : outcome?.Reaction ?? TalkReaction.None;
                         // Stripes restart with each area.
                         VisualElement player_row = TableRow(t, player, kind, lineHeight, wide, showTeams, leftOut.Contains(player.Uid), toggleLeftOut, reaction, outcome?.MoodWords, switchKind, i % 2 == 1);
-                        // A held outcome keeps blinking from the alpha it was at.
-                        if (held != null && held.TryGetValue(player.Uid, out var step)) blinking.Add((player_row, step.alpha));
+                        // A held outcome keeps blinking until its hold ends.
+                        if (held != null && held.TryGetValue(player.Uid, out var hold)) blinking.Add((player_row, hold.fadesAt));
                         column.Add(player_row);
                     }
                     // The last area ends with a count of the rows that did not fit.
@@ -132,7 +131,7 @@ static partial class EasyTalkWindow
         }
         // UI Toolkit here takes an Il2Cpp delegate, so the managed local function is converted
         // before it is registered.
-        room.RegisterCallback(Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<EventCallback<GeometryChangedEvent>>((Action<GeometryChangedEvent>)divide));
+        room.RegisterCallback(Il2CppInterop.Runtime.DelegateSupport.ConvertDelegate<EventCallback<GeometryChangedEvent>>(divide));
         card.Add(room);
         return card;
     }
@@ -142,7 +141,7 @@ static partial class EasyTalkWindow
     static VisualElement TableHeaderRow(Texts t, bool showTeams, bool wide, bool reactions)
     {
         Label head(string text) => NoWrap(Text(Fm27 ? text?.ToUpperInvariant() : text, TinyText, Muted, bold: !Fm27));
-        VisualElement head_row = Row(); head_row.style.height = 22; head_row.style.flexShrink = 0; head_row.style.alignItems = Align.Center;
+        VisualElement head_row = Row(); head_row.style.height = TableHeader; head_row.style.flexShrink = 0; head_row.style.alignItems = Align.Center;
         head_row.style.borderBottomWidth = 1; head_row.style.borderBottomColor = Fm27 ? Edge : White(.09f);
         Pad(head_row, 0, 6, 0, 2);
         // The name header takes the room the name itself is given.
@@ -153,7 +152,7 @@ static partial class EasyTalkWindow
         header_cells.Add(Cell(head(t.TableTalk), wide ? WideTalkWidth : TalkWidth));
         // Without room for the reaction's word, its header leaves a blank as
         // wide as the mark below it.
-        if (reactions) header_cells.Add(wide ? Cell(head(t.TableReaction), ReactionWidth) : Cell(new VisualElement(), 12));
+        if (reactions) header_cells.Add(wide ? Cell(head(t.TableReaction), ReactionWidth) : Cell(new VisualElement(), ReactionMarkWidth));
         header_cells.Add(Cell(head(t.TableDevelopment), DevelopmentWidth, right: true));
         // 36 matches the width of the out mark that can take the rating's place.
         header_cells.Add(Cell(head(t.TableRating), 36, center: true));
@@ -179,17 +178,17 @@ static partial class EasyTalkWindow
         bool photo = line >= (wide ? CytatecCardPhoto : 30);
         // Without the team's own column, the team goes under the name beside
         // the position.
-        string? held = !wide && showTeams ? string.Join(" · ", new[] { teamName, player.Position }.Where(x => !string.IsNullOrEmpty(x))) : player.Position;
+        string? under = !wide && showTeams ? string.Join(" · ", new[] { teamName, player.Position }.Where(x => !string.IsNullOrEmpty(x))) : player.Position;
         // The photo is four pixels smaller than the line, but never under 14: a 34 line gives 30,
         // an 16 line gives 14.
-        var cells = new List<VisualElement> { NameLine(player, Main, Muted, photo, Math.Max(14, (int)line - 4), photo, held, bold: true) };
+        var cells = new List<VisualElement> { NameLine(player, Main, Muted, photo, Math.Max(14, (int)line - 4), photo, under, bold: true) };
         if (showTeams && wide) cells.Add(Cell(Ellipsis(Text(teamName, TinyText, isMainTeam ? Muted : Fm27 ? Main : Yellow, bold: true)), TeamWidth));
         bool praise = TalkRules.IsPraise(kind);
         VisualElement kind_tag = Tag(wide ? t.Section(kind) : t.ShortKind(kind), praise, 1f);
         if (switchKind != null) Switchable(kind_tag, () => switchKind(player.Uid));
         cells.Add(Cell(kind_tag, wide ? WideTalkWidth : TalkWidth));
         if (reaction is TalkReaction r)
-            cells.Add(Cell(ReactionMark(t, r, wide), wide ? ReactionWidth : 12, center: !wide));
+            cells.Add(Cell(ReactionMark(t, r, wide), wide ? ReactionWidth : ReactionMarkWidth, center: !wide));
         // Only development talks show a change; the others leave the cell empty so its width still
         // holds.
         string change = kind == TalkKind.PraiseDevelopment ? $"+{player.Rises}" : kind == TalkKind.CriticiseDevelopment ? $"-{player.Falls}" : "";
@@ -256,7 +255,7 @@ static partial class EasyTalkWindow
         Round(row, 4);
         // A state of 0 goes back to the row's resting colour, so striped rows get their stripe
         // back.
-        Hover(row, state => row.style.backgroundColor = state == 0 ? resting : Fm27 ? Alpha(Accent, FadeSeconds) : White(.06f));
+        Hover(row, state => row.style.backgroundColor = state == 0 ? resting : Fm27 ? Alpha(Accent, 0.12f) : White(.06f));
         return row;
     }
 
@@ -264,7 +263,7 @@ static partial class EasyTalkWindow
     /// rating - outlined rather than filled.</summary>
     static VisualElement OutTag(Texts t)
     {
-        VisualElement tag = new() { style = { width = 36, height = ColumnGap, flexShrink = 0, alignItems = Align.Center, justifyContent = Justify.Center } };
+        VisualElement tag = new() { style = { width = 36, height = 16, flexShrink = 0, alignItems = Align.Center, justifyContent = Justify.Center } };
         Round(tag, 3);
         Border(tag, White(.25f));
         tag.Add(NoWrap(Text(t.Out, TinyText, Labels, bold: true)));
@@ -297,7 +296,7 @@ static partial class EasyTalkWindow
     static VisualElement Sparkline(int count, Color tone)
     {
         VisualElement box = Row();
-        box.style.width = 56; box.style.height = ColumnGap; box.style.flexShrink = 0;
+        box.style.width = 56; box.style.height = 16; box.style.flexShrink = 0;
         box.style.alignItems = Align.Center; box.style.justifyContent = Justify.SpaceBetween;
         box.style.backgroundColor = Alpha(tone, .14f);
         Pad(box, 0, 5, 0, 5);
@@ -343,7 +342,7 @@ static partial class EasyTalkWindow
         Line(heading, 8, conversation, count);
         now.Add(heading);
         VisualElement person = Column(); Grow(person);
-        Label name = Ellipsis(Text(current.Name, RowHeight, Strong, bold: true, heading: true));
+        Label name = Ellipsis(Text(current.Name, 24, Strong, bold: true, heading: true));
         VisualElement facts = Row();
         facts.style.alignItems = Align.Center;
         facts.style.marginTop = 4;

@@ -66,22 +66,22 @@ namespace EasyTrainingTalks
 
             var rows = Column();
             rows.style.marginTop = 8;
-            Stack(rows, 6, notDone.Take(5).Select(o =>
+            Stack(rows, 6, notDone.Take(SideListMax).Select(o =>
             {
                 var row = Column();
                 row.style.backgroundColor = new Color(Red.r, Red.g, Red.b, 0.1f);
                 Pad(row, 6, 8, 6, 8);
                 Round(row, 4);
                 Stack(row, 1,
-                    Ellipsis(Text(o.Player.Name, 12, Main, true)),
+                    Ellipsis(Text(o.Player.Name, BodyText, Main, true)),
                     Text(t.Section(o.Kind), SmallText, Dim),
                     Text(t.Problem(o.Problem), SmallText, Red));
-                return (VisualElement) row;
+                return row;
             }).ToArray());
             undone.Add(rows);
 
             // Only five failed talks are shown. With 8 failed, the rest appear as "3 more".
-            if (notDone.Count > 5) undone.Add(More(t, notDone.Count - 5));
+            if (notDone.Count > SideListMax) undone.Add(More(t, notDone.Count - SideListMax));
             else if (notDone.Count == 0) undone.Add(Empty(t.NoneFeminine, Fainter));
 
             // The cutoffs the run used, club by club.
@@ -92,7 +92,7 @@ namespace EasyTrainingTalks
             Stack(cutoffs, 7, run.Teams.Select(team => TeamCutoffRow(t, team, run.Cutoffs.For(team))).ToArray());
             used.Add(cutoffs);
 
-            var columns = new List<VisualElement> { used, undone };
+            var sideCards = new List<VisualElement> { used, undone };
 
             if (stopped.Count > 0)
             {
@@ -100,7 +100,7 @@ namespace EasyTrainingTalks
 
                 // As with failed talks, only the first five are listed and the remainder goes into
                 // a "more" line.
-                foreach (var (player, kind) in stopped.Take(5))
+                foreach (var (player, kind) in stopped.Take(SideListMax))
                 {
                     var item = Row();
                     item.style.height = 28;
@@ -110,12 +110,12 @@ namespace EasyTrainingTalks
                     pending.Add(item);
                 }
 
-                if (stopped.Count > 5) pending.Add(More(t, stopped.Count - 5));
+                if (stopped.Count > SideListMax) pending.Add(More(t, stopped.Count - SideListMax));
 
-                columns.Add(pending);
+                sideCards.Add(pending);
             }
 
-            Stack(side, TinyText, columns);
+            Stack(side, TinyText, sideCards);
 
             Columns(doneList, side);
 
@@ -208,14 +208,13 @@ namespace EasyTrainingTalks
                 var heads = new List<VisualElement> { NoWrap(Text(t.CutoffsOf, SmallText, Labels)) };
                 foreach (var (team, _) in teams)
                 {
-                    var which = team;
-                    heads.Add(TeamTab(which, which == selected, draft.HasOwn(which),
-                        () => ShowSettings(over, t, draft, which, teams, draftTeams, players, save, cancel)));
+                    heads.Add(TeamTab(team, team == selected, draft.HasOwn(team),
+                        () => ShowSettings(over, t, draft, team, teams, draftTeams, players, save, cancel)));
                 }
 
-                var adjust = new VisualElement();
-                Grow(adjust);
-                heads.Add(adjust);
+                var spacer = new VisualElement();
+                Grow(spacer);
+                heads.Add(spacer);
 
                 // The null-forgiving operator holds here because scoped already requires a
                 // selected club.
@@ -298,7 +297,7 @@ namespace EasyTrainingTalks
             ratings.Add(strip);
 
             var scale = new VisualElement();
-            scale.style.height = ColumnGap;
+            scale.style.height = 16;
             scale.style.marginTop = 3;
 
             var lowest = Text(t.Rating(RulerFrom), TinyText, Fainter);
@@ -325,14 +324,14 @@ namespace EasyTrainingTalks
             ratings.Add(scale);
 
             // A line of how many rated players each band holds: criticism, nothing, praise, lowest first.
-            var notes = Row();
-            notes.style.marginTop = 6;
+            var bands = Row();
+            bands.style.marginTop = 6;
             // Both cutoffs belong to their own band, at or below criticism and at or above praise.
             // The three counts add up to the rated players while criticism stays below praise.
-            Line(notes, RowHeight, Band(rated.Count(p => p.Rating!.Value <= criticiseUpTo), t.InCriticismBand, criticism),
+            Line(bands, RowHeight, Band(rated.Count(p => p.Rating!.Value <= criticiseUpTo), t.InCriticismBand, criticism),
                 Band(rated.Count(p => p.Rating!.Value > criticiseUpTo && p.Rating!.Value < praiseFrom), t.InBetween, Neutral),
                 Band(rated.Count(p => p.Rating!.Value >= praiseFrom), t.InPraiseBand, praise));
-            ratings.Add(notes);
+            ratings.Add(bands);
             card.Add(ratings);
 
             // ---- Left: the rating talks and their cutoffs ----
@@ -361,17 +360,17 @@ namespace EasyTrainingTalks
             // null action.
             var praiseStep = SettingRow(true, t.PraiseFromLabel, t.RatingUnit,
                 t.Rating(praiseFrom),
-                byRating && praiseDown > criticiseUpTo + 0.001 ? (Action) (() => { draft = draft.With(selected, current with { PraiseFrom = praiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
-                byRating && praiseUp <= 10.001 ? (Action) (() => { draft = draft.With(selected, current with { PraiseFrom = praiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
+                byRating && praiseDown > criticiseUpTo + 0.001 ? (() => { draft = draft.With(selected, current with { PraiseFrom = praiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
+                byRating && praiseUp <= 10.001 ? (() => { draft = draft.With(selected, current with { PraiseFrom = praiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
 
-            var bandStep = SettingRow(false, t.CriticiseUpToLabel, t.RatingUnit,
+            var criticiseStep = SettingRow(false, t.CriticiseUpToLabel, t.RatingUnit,
                 t.Rating(criticiseUpTo),
-                byRating && criticiseDown >= 0.999 ? (Action) (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
-                byRating && criticiseUp < praiseFrom - 0.001 ? (Action) (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
+                byRating && criticiseDown >= 0.999 ? (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseDown }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null,
+                byRating && criticiseUp < praiseFrom - 0.001 ? (() => { draft = draft.With(selected, current with { CriticiseUpTo = criticiseUp }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); }) : null);
 
             // The rating toggle wakes or shuts the two conversations, so the bounds sit dimmed while it is
             // off.
-            foreach (var bound in new[] { praiseStep, bandStep })
+            foreach (var bound in new[] { praiseStep, criticiseStep })
             {
                 // While the toggle is off, the rows are only dimmed. Their steps are already null.
                 if (! byRating) bound.style.opacity = 0.45f;
@@ -406,17 +405,17 @@ namespace EasyTrainingTalks
             {
                 SettingRow(true, t.RisesLabel, t.RisesUnit, risesForPraise.ToString(),
                     developing && current.RisesForPraise > 0
-                        ? (Action) (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null,
                     developing && current.RisesForPraise < 30
-                        ? (Action) (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (() => { draft = draft.With(selected, current with { RisesForPraise = current.RisesForPraise + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null),
                 SettingRow(false, t.FallsLabel, t.FallsUnit, fallsForCriticism.ToString(),
                     developing && current.FallsForCriticism > 0
-                        ? (Action) (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism - 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null,
                     developing && current.FallsForCriticism < 30
-                        ? (Action) (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
+                        ? (() => { draft = draft.With(selected, current with { FallsForCriticism = current.FallsForCriticism + 1 }); ShowSettings(over, t, draft, selected, teams, draftTeams, players, save, cancel); })
                         : null),
                 zeroNote,
             };
@@ -433,9 +432,9 @@ namespace EasyTrainingTalks
             Line(decisions, TinyText, Grow(rating), Grow(development));
             card.Add(decisions);
 
-            var note0 = Text(t.SettingsNote, SmallText, Dim);
-            note0.style.marginTop = TinyText;
-            card.Add(note0);
+            var settingsNote = Text(t.SettingsNote, SmallText, Dim);
+            settingsNote.style.marginTop = TinyText;
+            card.Add(settingsNote);
 
             Footer(null,
                 Secondary(t.Cancel, cancel),
@@ -459,10 +458,10 @@ namespace EasyTrainingTalks
             Round(tab, 11);
 
             var backed = Fm27 ? Strong : WindowBack;
-            var row = new List<VisualElement> { NoWrap(Text(team.Name, SmallText, on ? backed : Main, on)) };
-            if (hasOwn) row.Add(Dot(5, on ? backed : Accent));
+            var parts = new List<VisualElement> { NoWrap(Text(team.Name, SmallText, on ? backed : Main, on)) };
+            if (hasOwn) parts.Add(Dot(5, on ? backed : Accent));
 
-            Line(tab, 5, row.ToArray());
+            Line(tab, 5, parts.ToArray());
             Hover(tab, state =>
             {
                 tab.style.backgroundColor = on ? Accent
@@ -490,12 +489,12 @@ namespace EasyTrainingTalks
         // One band under the ruler: a dot and its count, the band's name under it.
         private static VisualElement Band(int count, string label, Color color)
         {
-            var dot = Row();
-            dot.style.alignItems = Align.Center;
-            Line(dot, 5, Dot(7, color), Text(count.ToString(), 15, Main, true));
+            var countRow = Row();
+            countRow.style.alignItems = Align.Center;
+            Line(countRow, 5, Dot(7, color), Text(count.ToString(), FigureText, Main, true));
 
             var band = Column();
-            Stack(band, 1, dot, Text(label, SmallText, Labels));
+            Stack(band, 1, countRow, Text(label, SmallText, Labels));
             return band;
         }
     }

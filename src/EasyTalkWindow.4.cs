@@ -9,7 +9,7 @@ using SI.Core;
 using SI.UI;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
-using TooltipScope = SI.Bindable.Tooltip;
+using Tooltip = SI.Bindable.Tooltip;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -63,8 +63,8 @@ namespace EasyTrainingTalks
 
             var lit = onColor ?? Yellow;
             var track = Clickable(toggle);
-            track.style.width = DevelopmentWidth;
-            track.style.height = ColumnGap;
+            track.style.width = 30;
+            track.style.height = 16;
             track.style.justifyContent = on ? Justify.FlexEnd : Justify.FlexStart;
             Pad(track, 0, 2, 0, 2);
             Round(track, 8);
@@ -218,9 +218,9 @@ namespace EasyTrainingTalks
             if (titleText != null)
             {
                 // Tight against its crumbs.
-                var page = NoWrap(Text(titleText, TitleText, Strong, true, true));
-                page.style.marginTop = 2;
-                card.Add(page);
+                var title = NoWrap(Text(titleText, TitleText, Strong, true, true));
+                title.style.marginTop = 2;
+                card.Add(title);
             }
             }
             if (!string.IsNullOrEmpty(subtitleText))
@@ -261,12 +261,12 @@ namespace EasyTrainingTalks
                 // search runs again on every call.
                 if (floatingMember == null)
                 {
-                    foreach (var scope in new[] { typeof(TooltipScope) }
-                        .Concat(typeof(TooltipScope).GetNestedTypes()))
+                    foreach (var type in new[] { typeof(Tooltip) }
+                        .Concat(typeof(Tooltip).GetNestedTypes()))
                     {
-                        floatingMember = (MemberInfo)scope.GetProperty(
+                        floatingMember = (MemberInfo)type.GetProperty(
                             "s_floatingElement", BindingFlags.Public | BindingFlags.Static)
-                            ?? scope.GetField(
+                            ?? type.GetField(
                                 "s_floatingElement", BindingFlags.Public | BindingFlags.Static);
                         if (floatingMember != null) break;
                     }
@@ -504,14 +504,14 @@ namespace EasyTrainingTalks
 
         // Before 27 the block title is printed in yellow, on 27 in capitals.
         static Label CardTitle(string title) =>
-            Fm27 ? UpperTitle(title) : Ellipsis(Text(title, GroupText + 1, Yellow, true, true));
+            Fm27 ? UpperTitle(title) : Ellipsis(Text(title, CardTitleText, Yellow, true, true));
 
         // A block title in capitals, as 27 heads its blocks.
         static Label UpperTitle(string title)
         {
             // Invariant capitals do not change with the player's language settings. A null title
             // stays null.
-            var label = Ellipsis(Text(title?.ToUpperInvariant(), GroupText + 1, Strong, true, true));
+            var label = Ellipsis(Text(title?.ToUpperInvariant(), CardTitleText, Strong, true, true));
             label.style.paddingBottom = 0;
             return label;
         }
@@ -560,7 +560,7 @@ namespace EasyTrainingTalks
             head.style.alignItems = Align.Center;
             var nameParts = new List<VisualElement>
             {
-                Ellipsis(Text(player.Name, ColumnGap, Strong, true, true)),
+                Ellipsis(Text(player.Name, 16, Strong, true, true)),
             };
             var tag = TeamTag(player, true);
             if (tag != null) nameParts.Add(tag);
@@ -601,10 +601,10 @@ namespace EasyTrainingTalks
             }
 
             // Her photo beside her details.
-            var card = Row();
-            card.style.alignItems = Align.Center;
-            Line(card, 12, PlayerPhotos.For(player, personOf(player.Uid), DetailPhoto), text);
-            box.Add(card);
+            var photoRow = Row();
+            photoRow.style.alignItems = Align.Center;
+            Line(photoRow, 12, PlayerPhotos.For(player, personOf(player.Uid), DetailPhoto), text);
+            box.Add(photoRow);
 
             if (player.Rises > 0)
             {

@@ -38,14 +38,14 @@ internal static partial class EasyTalkWindow {
         // the rows beneath it.
         foreach (var node in GameUi.Descendants(card)) node.pickingMode = PickingMode.Ignore;
 
-        var on = anchor.worldBound;
-        var shown = backdrop.worldBound;
+        var anchorBounds = anchor.worldBound;
+        var backdropBounds = backdrop.worldBound;
         // This lines the card's right edge up with the anchor's right edge, in backdrop
         // coordinates, and keeps it at least 8 from the left. Example: anchor xMax 500 and
         // backdrop x 100 give 500 - 100 - 340 = 60. Anchor xMax 300 would give -140, so it becomes
         // 8. The 340 must match the card width.
-        card.style.left = Math.Max(8, on.xMax - shown.x - 340);
-        card.style.top = on.yMax - shown.y + 6;
+        card.style.left = Math.Max(8, anchorBounds.xMax - backdropBounds.x - 340);
+        card.style.top = anchorBounds.yMax - backdropBounds.y + 6;
         backdrop.Add(card);
         // This is kept so that HideDetail can remove the card later.
         detail = card;
@@ -95,7 +95,7 @@ internal static partial class EasyTalkWindow {
     static VisualElement Figure(int value, string label, Mark mark = Mark.None) {
         var count = Row();
         count.style.alignItems = Align.Center;
-        var number = Text(value.ToString(), 15, Main, bold: true);
+        var number = Text(value.ToString(), FigureText, Main, bold: true);
         var icon = mark switch {
             Mark.Up => ButtonIcons.ArrowUp(Green),
             Mark.Down => ButtonIcons.ArrowDown(Red),
@@ -250,8 +250,8 @@ internal static partial class EasyTalkWindow {
                 return;
             }
             chip.style.backgroundColor = on
-                ? White(state == 0 ? 0.08f : FadeSeconds) : White(state == 0 ? 0f : 0.05f);
-            Border(chip, White(on ? FadeSeconds : 0.1f));
+                ? White(state == 0 ? 0.08f : 0.12f) : White(state == 0 ? 0f : 0.05f);
+            Border(chip, White(on ? 0.12f : 0.1f));
         });
         return chip;
     }
@@ -259,7 +259,7 @@ internal static partial class EasyTalkWindow {
     static VisualElement RatingPill(Texts t, double? rating, bool faded = false) {
         var pill = new VisualElement {
             style = {
-                width = 36, height = ColumnGap, flexShrink = 0,
+                width = 36, height = 16, flexShrink = 0,
                 alignItems = Align.Center, justifyContent = Justify.Center,
             },
         };
@@ -333,7 +333,7 @@ internal static partial class EasyTalkWindow {
 
     static Button Primary(string text, Action onClick, bool enabled = true) {
         var button = Clickable(onClick);
-        button.style.height = DevelopmentWidth;
+        button.style.height = 30;
         Round(button, 15);
         var label = NoWrap(Text(text, 15, Strong, bold: true, true));
         button.Add(label);
@@ -390,10 +390,10 @@ internal static partial class EasyTalkWindow {
         // The texture is built once and cached. HideAndDontSave stops Unity from unloading or
         // saving it. Clamp stops the two ends from bleeding into each other when the texture is
         // stretched.
-        confirmGradient = new Texture2D(ProgressPhoto, 1, TextureFormat.RGBA32, false) {
+        confirmGradient = new Texture2D(64, 1, TextureFormat.RGBA32, false) {
             wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave,
         };
-        for (var x = 0; x < ProgressPhoto; x++)
+        for (var x = 0; x < 64; x++)
             confirmGradient.SetPixel(x, 0, Color.Lerp(Hex(0xC50F8C), Hex(0xE50F51), x / 63f));
         confirmGradient.Apply();
         return confirmGradient;

@@ -16,7 +16,7 @@ namespace EasyTrainingTalks
         static Button Secondary(string text, Action onClick, bool enabled = true, VisualElement lead = null)
         {
             var button = Clickable(onClick);
-            button.style.height = Fm27 ? 30f : NextPhoto;   // clicks.md · raised_button height 30px
+            button.style.height = Fm27 ? 30f : 28f;   // raised_button height 30px
             Pad(button, 0f, Fm27 ? 14f : 12f, 0f, Fm27 ? 14f : 12f);  // .button 0 14px
             Round(button, 4f);      // the track's 4px
             var label = NoWrap(Fm27 ? Text(text, 13f, Strong) : Text(text, 12f, Main));
@@ -59,7 +59,7 @@ namespace EasyTrainingTalks
             return button;
         }
 
-        /// The two year-step arrows: a 24px square mark (excluded from sizing.md).
+        /// The two year-step arrows: a 24px square mark.
         static Button Step(string text, Action onClick)
         {
             var button = Clickable(onClick);
@@ -95,20 +95,20 @@ namespace EasyTrainingTalks
 
         /// A borderless control with a cleaned layer stack. `Button`'s flat chrome
         /// strips its shadow frame but keeps the 0px border, hover stylesheet, and
-        /// unity-button class — each of which adds its own layer (numbers.md).
+        /// unity-button class — each of which adds its own layer.
         static Button Clickable(Action onClick)
         {
             // Empty text, because callers add their own labels as children.
             var b = new Button { text = "" };
             b.ClearClassList();
-            b.style.opacity = 1f;   // the repaint resets its opacity to 0 (numbers.md)
+            b.style.opacity = 1f;   // the repaint resets its opacity to 0
             b.style.flexDirection = FlexDirection.Row;
             b.style.alignItems = Align.Center;
             b.style.justifyContent = Justify.Center;
             b.style.flexShrink = 0;               // an overflowing row squeezes its children
             b.style.marginLeft = b.style.marginRight = b.style.marginTop = b.style.marginBottom = 0;
             Pad(b, 0, 0, 0, 0);
-            Border(b, Color.clear, 0f);   // strip the inherited 1px frame · 1.8.16.6176
+            Border(b, Color.clear, 0f);   // strip the inherited 1px frame
             // A null onClick leaves the button with no click handler at all.
             if (onClick != null) b.clicked += DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(
                 new Action(() =>
@@ -119,7 +119,7 @@ namespace EasyTrainingTalks
             return b;
         }
 
-        /// The screen repaint resets a control's opacity to 0 (numbers.md), so hover
+        /// The screen repaint resets a control's opacity to 0, so hover
         /// states are painted here from state, not through pseudo-classes.
         static void Hover(VisualElement element, Action<int> paint)
         {
@@ -144,9 +144,9 @@ namespace EasyTrainingTalks
         /// A label in the game's own text classes and fonts.
         static Label Text(string text, float size, Color color, bool bold = false, bool heading = false, bool center = false)
         {
-            // no isElided, or layout copies `name` into the text (isElided.md)
+            // no isElided, or layout copies `name` into the text
             var label = new Label(text ?? "") { pickingMode = PickingMode.Ignore };
-            label.ClearClassList();   // own every value that moves a baseline (unity-label.txt)
+            label.ClearClassList();   // own every value that moves a baseline
             foreach (var cls in textClasses) label.AddToClassList(cls);
             // Unity takes headings from its default font asset, not the DOM's
             // Libre Franklin — carry shared_font_bold and shared_font_medium.
@@ -175,7 +175,7 @@ namespace EasyTrainingTalks
             return label;
         }
 
-        /// One line that ends in `…` when it cannot fit (text.md) — only inside a
+        /// One line that ends in `…` when it cannot fit — only inside a
         /// flex item, whose `min-width:0` lets it shrink below its own width.
         static Label Ellipsis(Label label)
         {
@@ -283,9 +283,9 @@ namespace EasyTrainingTalks
             Action<IReadOnlyCollection<long>> scout, Action listAll, CytatecChoices choices)
         {
             var players = reading.Players;
-            var potential = reading.CpKnown;   // the CP column is only in the FM27 list
-            var showCp = potential && Settings.CytatecShowPotential;
-            var showGems = potential && Settings.CytatecShowGems;
+            var cpKnown = reading.CpKnown;   // the CP column is only in the FM27 list
+            var showCp = cpKnown && Settings.CytatecShowPotential;
+            var showGems = cpKnown && Settings.CytatecShowGems;
             // When gems are hidden the set stays empty, so every card and row below reads "not a
             // gem" without further checks.
             var gems = showGems
@@ -296,7 +296,7 @@ namespace EasyTrainingTalks
             cytatecCrumbs = [t.CytatecCrumbPortal, t.CytatecCrumbNews, (reading.Headline ?? "CYTATEC").Split(':')[0].Trim()];
             // A false return stops before anything is added, so the resets below only run for a
             // page that is shown.
-            if (!CytatecPage(over, t, t.CytatecTitle, null, CytatecWidth, Close)) return;   // kit: menus/normalization.md
+            if (!CytatecPage(over, t, t.CytatecTitle, null, CytatecWidth, Close)) return;
             tagTeams = false;       // the toggles reset per reading
             linkNames = false;
 
@@ -305,17 +305,17 @@ namespace EasyTrainingTalks
             var filters = Row();
             filters.style.alignItems = Align.Center;
             filters.style.flexShrink = 0;
-            // Without a known potential the first two filters get a null action and only show
+            // Without a known cpKnown the first two filters get a null action and only show
             // their current state; the skip filter always toggles.
             Line(filters, 18f,
-                // clicks.md §tickbox: two artboard-fixed 14px squares gapped 8,
+                // two artboard-fixed 14px squares gapped 8,
                 // chartreuse `foreground` when ticked
-                Labelled(showCp, potential ? new Action(() => { Settings.CytatecShowPotential = !Settings.CytatecShowPotential; redraw(); }) : null, t.CytatecPotential),
-                Labelled(showGems, potential ? new Action(() => { Settings.CytatecShowGems = !Settings.CytatecShowGems; redraw(); }) : null, t.CytatecGems, ButtonIcons.Diamond(8f, Yellow)),
+                Labelled(showCp, cpKnown ? new Action(() => { Settings.CytatecShowPotential = !Settings.CytatecShowPotential; redraw(); }) : null, t.CytatecPotential),
+                Labelled(showGems, cpKnown ? new Action(() => { Settings.CytatecShowGems = !Settings.CytatecShowGems; redraw(); }) : null, t.CytatecGems, ButtonIcons.Diamond(8f, Yellow)),
                 Labelled(choices.SkipCostly, choices.FlipSkip, t.CytatecSkipSwitch));
             card.Add(filters);
-            // Until the server states the FM27 list (`mode=3`), the app shows no potential.
-            if (!potential)
+            // Until the server states the FM27 list (`mode=3`), the app shows no cpKnown.
+            if (!cpKnown)
             {
                 var note = Text(t.CytatecNoPotential, SmallText, Yellow, true);
                 note.style.marginTop = 6f;
@@ -329,7 +329,7 @@ namespace EasyTrainingTalks
             top.style.flexShrink = 0;
             // Ranks on the top cards count from 1, in the order TopFive returns.
             Line(top, TinyText,
-                CytatecRules.TopFive(players, potential).Select((p, i) => CytatecCard(t, p, i + 1,
+                CytatecRules.TopFive(players, cpKnown).Select((p, i) => CytatecCard(t, p, i + 1,
                     ticked.Contains(p.Uid), gems.Contains(p.Uid), showCp, choices, toggle)));
             card.Add(top);
 
@@ -346,7 +346,7 @@ namespace EasyTrainingTalks
             head.style.borderBottomWidth = 1f;
             head.style.borderBottomColor = NativeLine;
             // Count, then shortlist filters, then the toggle — in that order.
-            var bulk = CytatecRules.AllTicked(ticked, players, choices.SkipCostly);
+            var allTicked = CytatecRules.AllTicked(ticked, players, choices.SkipCostly);
             var bar = new List<VisualElement>
             {
                 // cp_list_header_message_unactive_count — 17px white
@@ -381,7 +381,7 @@ namespace EasyTrainingTalks
                 }
             }
             bar.Add(Spacer(4f));
-            bar.Add(Plain(bulk ? t.CytatecClearAll : t.CytatecSelectAll, allOrNone));
+            bar.Add(Plain(allTicked ? t.CytatecClearAll : t.CytatecSelectAll, allOrNone));
             Line(head, TinyText, bar);
             block.Add(head);
             var columns = Row();
@@ -418,7 +418,7 @@ namespace EasyTrainingTalks
             // The price part is appended only when the total is above zero.
             var label = string.Format(t.CytatecScoutButton, chosen.Count) + (price > 0 ? " · " + choices.Money(price) : "");
 
-            // The strip's rule and inset, and one height across its slots (clicks.md).
+            // The strip's rule and inset, and one height across its slots.
             card.Add(NativeRule());
             // List-all needs at least one shortlist, counting a null list as none. Scout needs a
             // tick and a confirmed server list.

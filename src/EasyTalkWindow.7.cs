@@ -68,7 +68,7 @@ namespace EasyTrainingTalks {
                 ask.style.height = 28;
                 Round(ask, GroupText);
                 Border(ask, Hex(0xF0508F), 1);
-                ask.Add(NoWrap(Text("?", ColumnGap, NativeWhite, true)));
+                ask.Add(NoWrap(Text("?", 16, NativeWhite, true)));
                 Hover(ask, state => ask.style.backgroundColor = state == 1
                     ? Hex(0xE62E7D) : state == 0 ? SwitchPink : Hex(0xB00C5B));
                 // Under Il2CppInterop a managed Action must be converted to the IL2CPP
@@ -96,8 +96,8 @@ namespace EasyTrainingTalks {
         // A plain button, 30 high; a disabled one is faded and takes no hover.
         static Button Plain(string text, System.Action onClick, bool enabled = true) {
             var b = Clickable(onClick);
-            // DevelopmentWidth sets this height and the dropdown's, so the two sit level.
-            b.style.height = DevelopmentWidth;
+            // This height is the dropdown's too, so the two sit level.
+            b.style.height = 30;
             b.style.flexShrink = 0;
             Pad(b, 0, GroupText, 0, GroupText);
             Round(b, 4);
@@ -165,7 +165,7 @@ namespace EasyTrainingTalks {
             button.style.alignItems = Align.Center;
             button.style.flexShrink = 0;
             button.style.width = width;
-            button.style.height = DevelopmentWidth;
+            button.style.height = 30;
             Pad(button, 0, TinyText, 0, 12);
             Round(button, 4);
             Border(button, NativeEdge, 1);
@@ -213,8 +213,7 @@ namespace EasyTrainingTalks {
             Border(openOptions, NativeEdge, 1);
             Round(openOptions, 4);
             Pad(openOptions, 3, 0, 3, 0);
-            foreach (var word in options) {
-                var o = word;
+            foreach (var o in options) {
                 bool isOn = o == chosen;
                 // The panel is removed before pick runs, so whatever pick builds never finds the
                 // old panel still in place.

@@ -17,12 +17,12 @@ namespace EasyTrainingTalks
         {
             // Ticked cards still show at full strength even when CanTick is false; this flag only
             // decides whether a click toggles and how an unticked card fades.
-            bool free = CytatecRules.CanTick(p, choices.SkipCostly);
+            bool tickable = CytatecRules.CanTick(p, choices.SkipCostly);
 
             var card = Clickable(null);
             // The handler is attached even when the card can't be ticked: a null action still
             // swallows the click, so clicking a locked card never falls through to the window.
-            TickOnClick(card, free ? () => toggle(p.Uid) : null);
+            TickOnClick(card, tickable ? () => toggle(p.Uid) : null);
             card.style.flexDirection = FlexDirection.Column;
             card.style.alignItems = Align.Stretch;
             card.style.justifyContent = Justify.FlexStart;
@@ -33,16 +33,16 @@ namespace EasyTrainingTalks
             Pad(card, 8, TinyText, 8, TinyText);
             Border(card, on ? Steel : White(0.14f), 2f);
             // Ticked shows at 1, tickable but unticked at 0.55, and a card that can't be ticked at
-            // BlinkStep.
-            card.style.opacity = on ? 1f : free ? 0.55f : BlinkStep;
+            // 0.35.
+            card.style.opacity = on ? 1f : tickable ? 0.55f : 0.35f;
 
             var top = Row();
             top.style.alignItems = Align.FlexStart;
             top.style.justifyContent = Justify.SpaceBetween;
 
             // photo inside a round case, like the native assessment row
-            var place0 = CardCorner();
-            place0.Add(NoWrap(Text(place.ToString(), 15f, CardLilac, bold: true, center: true)));
+            var placeCorner = CardCorner();
+            placeCorner.Add(NoWrap(Text(place.ToString(), 15f, CardLilac, bold: true, center: true)));
 
             var photoCase = new VisualElement { pickingMode = PickingMode.Ignore };
             photoCase.style.flexShrink = 0;
@@ -55,33 +55,32 @@ namespace EasyTrainingTalks
             Round(photo, CytatecCardPhoto / 2);
             photoCase.Add(photo);
 
-            var action = CardCorner();
-            action.Add(TickBox(on));
+            var tickCorner = CardCorner();
+            tickCorner.Add(TickBox(on));
 
-            top.Add(place0);
+            top.Add(placeCorner);
             top.Add(photoCase);
-            top.Add(action);
+            top.Add(tickCorner);
             card.Add(top);
 
             // the whole block centred as a unit, like the native line
-            var nameMark = new List<VisualElement>();
+            var nameParts = new List<VisualElement>();
             // Previews are optional; the name line simply has one element fewer when none comes
             // back.
             var preview = PlayerPreview.For(p.Uid, personOf(p.Uid), "card");
-            if (preview != null) nameMark.Add(preview);
-            nameMark.Add(Ellipsis(Text(
+            if (preview != null) nameParts.Add(preview);
+            nameParts.Add(Ellipsis(Text(
                 p.Name.Length > 20 ? CardName(p.Name) : p.Name,
                 13f, NativeWhite, bold: true)));
-            if (CytatecRules.FullyScouted(p)) nameMark.Add(ButtonIcons.Check(TinyText, NativeGreen));
-            var nameLine = Centred(nameMark);
+            if (CytatecRules.FullyScouted(p)) nameParts.Add(ButtonIcons.Check(TinyText, NativeGreen));
+            var nameLine = Centred(nameParts);
             nameLine.style.marginTop = 5; // the photo's own outline reads as padding
             card.Add(nameLine);
             card.Add(Centred(Ellipsis(Text(string.Format(t.CytatecAge, p.Age?.ToString() ?? "-"), SmallText, NativeDim))));
-            var clubText = Ellipsis(Text(p.Club ?? "-", SmallText, NativeText));
-            var clubLine = Centred(clubText);
+            var clubLine = Centred(Ellipsis(Text(p.Club ?? "-", SmallText, NativeText)));
             clubLine.style.height = 22; // cell badges as tall as the text: aligned rows
             clubLine.style.marginTop = 1;
-            var badges = ClubCells.For(p.Club, ColumnGap);
+            var badges = ClubCells.For(p.Club, 16);
             if (badges != null)
             {
                 badges.style.marginRight = 5;
@@ -171,9 +170,9 @@ namespace EasyTrainingTalks
             // One texture is built once and shared by every card. HideAndDontSave keeps Unity from
             // saving it or unloading it as an unused asset.
             if (cardGradient != null) return cardGradient;
-            cardGradient = new Texture2D(1, ProgressPhoto, TextureFormat.RGBA32, false)
+            cardGradient = new Texture2D(1, 64, TextureFormat.RGBA32, false)
                 { wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave };
-            for (var y = 0; y < ProgressPhoto; y++)
+            for (var y = 0; y < 64; y++)
                 cardGradient.SetPixel(0, y, Color.Lerp(CardPurple, NativeCard, Math.Min(1f, y / 35.2f)));
             cardGradient.Apply();
             return cardGradient;
@@ -219,7 +218,7 @@ namespace EasyTrainingTalks
         static VisualElement TickBox(bool on)
         {
             var box = new VisualElement { pickingMode = PickingMode.Ignore };
-            box.style.width = 15;
+            box.style.width = CytatecTickWidth;
             box.style.height = 15;
             box.style.flexShrink = 0;
             box.style.alignItems = Align.Center;
@@ -257,13 +256,13 @@ namespace EasyTrainingTalks
             bar.style.borderBottomColor = NativeLine;
             var heads = new List<VisualElement>
             {
-                Spacer(15), Head(t.CytatecColRank, 22), Spacer(RowHeight),
+                Spacer(CytatecTickWidth), Head(t.CytatecColRank, CytatecRankWidth), Spacer(CytatecLinePhoto),
             };
             // This gap keeps the player column in line with rows that carry a preview.
-            if (PlayerPreview.Ready) heads.Add(Spacer(ColumnGap));
+            if (PlayerPreview.Ready) heads.Add(Spacer(PlayerPreview.IconWidth));
             heads.Add(Grow(Ellipsis(Text(t.CytatecColPlayer.ToUpperInvariant(), TinyText, NativeMuted))));
-            heads.Add(Head(t.CytatecColAge, 32));
-            if (showCp) heads.Add(Head(t.CytatecColCp, 32));
+            heads.Add(Head(t.CytatecColAge, CytatecAgeWidth));
+            if (showCp) heads.Add(Head(t.CytatecColCp, CytatecCpWidth));
             heads.Add(Head(t.CytatecColCost, CytatecCostWidth));
             Line(bar, 8, heads);
             return bar;
@@ -274,26 +273,26 @@ namespace EasyTrainingTalks
             Texts t, CytatecPlayer p, bool stripe, bool on, bool gem, bool showCp,
             CytatecChoices choices, Action<long> toggle)
         {
-            bool free = CytatecRules.CanTick(p, choices.SkipCostly);
+            bool tickable = CytatecRules.CanTick(p, choices.SkipCostly);
 
             var row = Clickable(null);
-            TickOnClick(row, free ? () => toggle(p.Uid) : null);
+            TickOnClick(row, tickable ? () => toggle(p.Uid) : null);
             row.style.height = CytatecLine;
             row.style.justifyContent = Justify.FlexStart;
             Pad(row, 0, TinyText, 0, TinyText);
             // Only rows that are neither tickable nor ticked fade. Own-club players fade to
-            // BlinkStep and the rest to 0.6.
-            if (!free && !on) row.style.opacity = p.OwnClub ? BlinkStep : 0.6f;
+            // 0.35 and the rest to 0.6.
+            if (!tickable && !on) row.style.opacity = p.OwnClub ? 0.35f : 0.6f;
             var resting = on ? Alpha(Steel, 0.22f) : stripe ? White(0.025f) : Color.clear;
             row.style.backgroundColor = resting;
             // Hover colouring is only wired for tickable rows. State 1 is hovered, and any other
             // state puts the resting colour back.
-            if (free)
+            if (tickable)
                 Hover(row, state => row.style.backgroundColor =
-                    state == 1 ? on ? Alpha(Steel, 0.3f) : Alpha(Steel, FadeSeconds) : resting);
+                    state == 1 ? on ? Alpha(Steel, 0.3f) : Alpha(Steel, 0.12f) : resting);
 
             var rank = NoWrap(Text(p.Rank.ToString(), GroupText, NativeDim, bold: true, center: true));
-            rank.style.width = 22;
+            rank.style.width = CytatecRankWidth;
             rank.style.unityTextAlign = TextAnchor.MiddleRight;
 
             // name, marks and club on one line
@@ -319,7 +318,7 @@ namespace EasyTrainingTalks
             Line(nameBlock, 4, nameParts);
 
             var age = NoWrap(Text(p.Age?.ToString() ?? "-", 12f, NativeDim));
-            age.style.width = 32;
+            age.style.width = CytatecAgeWidth;
             age.style.unityTextAlign = TextAnchor.MiddleRight;
 
             var parts = new List<VisualElement>
@@ -333,7 +332,7 @@ namespace EasyTrainingTalks
             if (showCp)
             {
                 var cp = NoWrap(Text(p.Cp?.ToString() ?? "-", 12f, NativeWhite, bold: true));
-                cp.style.width = 32;
+                cp.style.width = CytatecCpWidth;
                 cp.style.unityTextAlign = TextAnchor.MiddleRight;
                 parts.Add(cp);
             }

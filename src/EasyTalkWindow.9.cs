@@ -100,7 +100,7 @@ internal static partial class EasyTalkWindow
     /// -1 lies below any time Time.unscaledTime can give, so it cannot match a real start time.
     /// </summary>
     private static float fadeFrom = -1f;
-    private static readonly List<(VisualElement el, float restartAt)> blinking = new();
+    private static readonly List<(VisualElement el, float endsAt)> blinking = new();
 
     /// <summary>
     /// These shades stay the same on every build. Several of them repeat the 27 values above
@@ -170,7 +170,7 @@ internal static partial class EasyTalkWindow
         public readonly Action<long> PickDuration;
 
         public CytatecChoices(bool shortlistOn, IReadOnlyList<string> shortlists, string shortlist,
-            IReadOnlyList<(long weeks, string label)> durations, long duration, bool skipCostly, bool pricesRead, Func<long, string> money,
+            IReadOnlyList<(long Id, string Name)> durations, long duration, bool skipCostly, bool pricesRead, Func<long, string> money,
             Action flipShortlist, Action<string> pickShortlist, Action<long> pickDuration, Action flipSkip)
         {
             ShortlistOn = shortlistOn; Shortlists = shortlists; Shortlist = shortlist;

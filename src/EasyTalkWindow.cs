@@ -131,7 +131,7 @@ internal static partial class EasyTalkWindow {
 			// / 0.35 = 2.86, which truncates to 2, so the row is lit. With 0.5 s left it truncates
 			// to 1, so the row is clear. It is always clear once endsAt has passed.
 			var on = now < endsAt && (int)((endsAt - now) / BlinkStep) % 2 == 0;
-			element.style.backgroundColor = on ? Alpha(Accent, Fm27 ? BlinkStep : 0.22f) : Color.clear;
+			element.style.backgroundColor = on ? Alpha(Accent, Fm27 ? 0.35f : 0.22f) : Color.clear;
 			if (now >= endsAt) { blinking.RemoveAt(i); ended = true; }
 		}
 		// Runs at most once per tick, however many holds ended together.
@@ -203,7 +203,7 @@ internal static partial class EasyTalkWindow {
 		Action confirm, Action openSettings,
 		Action openLastSummary,
 		IReadOnlyList<(SquadTeam Team, int Squad, int Active, int Loaned, int Injured)> squads = null) {
-		var chips = squads?.Count > 0 ? 4 : 5;   // SquadCard takes one more line
+		var sideRows = squads?.Count > 0 ? SideListMax - 1 : SideListMax;   // SquadCard takes one more line
 		// Rows from the previous build are dropped before the new table registers its own.
 		blinking.Clear();
 		EasyTalkWindow.holdsEnded = holdsEnded;
@@ -221,9 +221,9 @@ internal static partial class EasyTalkWindow {
 		var uniform = sources.Select(team => team.Item2).Distinct().Count() <= 1
 			? (TalkSettings?)sources.Select(team => team.Item2).DefaultIfEmpty(cutoffs.Main).First()
 			: null;
-		var status2 = string.Format(t.PlayersRead, plan.Count, t.Talks(talking))
+		var subtitle = string.Format(t.PlayersRead, plan.Count, t.Talks(talking))
 			+ (leftOutCount > 0 ? " · " + string.Format(t.LeftOutCount, leftOutCount) : "");
-		if (!Page(over, t, ListWidth, t.Title, status2, Close, ListHeight, help: (t.HelpTitle, t.HelpDevelopment))) return;
+		if (!Page(over, t, ListWidth, t.Title, subtitle, Close, ListHeight, help: (t.HelpTitle, t.HelpDevelopment))) return;
 		if (teams.Count > 1) {
 			var choose = TeamChips(t, teams, chosen, toggleTeam, t.TeamsLabel);
 			choose.style.marginTop = 8;
@@ -278,37 +278,37 @@ internal static partial class EasyTalkWindow {
 		card.Add(legend);
 		// Talks are grouped by section, with the highest rating first inside each group. A missing
 		// rating sorts as 0, which puts it last.
-		var favourite = plan.Where(p => TalkRules.IsTalk(p.Item2)).OrderBy(p => SectionRank(p.Item2))
+		var talks = plan.Where(p => TalkRules.IsTalk(p.Item2)).OrderBy(p => SectionRank(p.Item2))
 			.ThenByDescending(p => p.Item1.Rating ?? 0).ToList();
-		var table = TalkTable(t, favourite, chosen.Count > 1, leftOut,
+		var table = TalkTable(t, talks, chosen.Count > 1, leftOut,
 			toggleLeftOut, t.NoTalks,
 			held: held, switchKind: switchKind);
-		var grade = Card(t.CurrentCutoffs);
-		var share_ = Column();
-		share_.style.marginTop = 8;
-		if (uniform is {} chip)
-			Stack(share_, 6, CutoffRow(t, t.CutPraiseRating, chip.RatingTalks
-					? string.Format(t.CutFrom, t.Rating(chip.PraiseFrom)) : null, true),
-				CutoffRow(t, t.CutCriticiseRating, chip.RatingTalks
-					? string.Format(t.CutUpTo, t.Rating(chip.CriticiseUpTo)) : null, false),
+		var cutoffCard = Card(t.CurrentCutoffs);
+		var cutoffRows = Column();
+		cutoffRows.style.marginTop = 8;
+		if (uniform is {} shared)
+			Stack(cutoffRows, 6, CutoffRow(t, t.CutPraiseRating, shared.RatingTalks
+					? string.Format(t.CutFrom, t.Rating(shared.PraiseFrom)) : null, true),
+				CutoffRow(t, t.CutCriticiseRating, shared.RatingTalks
+					? string.Format(t.CutUpTo, t.Rating(shared.CriticiseUpTo)) : null, false),
 				CutoffRow(t, t.CutPraiseDevelopment,
-					Counted(chip, chip.RisesForPraise, t.CutRising), true),
+					Counted(shared, shared.RisesForPraise, t.CutRising), true),
 				CutoffRow(t, t.CutCriticiseDevelopment,
-					Counted(chip, chip.FallsForCriticism, t.CutFalling), false));
-		else Stack(share_, 7, sources.Select(team => TeamCutoffRow(t, team.Team, team.Item2)));
-		grade.Add(share_);
+					Counted(shared, shared.FallsForCriticism, t.CutFalling), false));
+		else Stack(cutoffRows, 7, sources.Select(team => TeamCutoffRow(t, team.Team, team.Item2)));
+		cutoffCard.Add(cutoffRows);
 		var dots = Row();
 		Line(dots, 3, Enumerable.Range(0, 3).Select(_ => Dot(3, Hex(0xD9DEE6))));
 		var open = Secondary(t.SettingsButton, openSettings, lead: dots);
 		open.style.marginTop = TinyText;
 		open.style.marginBottom = 4;
-		grade.Add(open);
+		cutoffCard.Add(open);
 		var alreadyTalked = plan.Where(p => p.Kind == TalkKind.AlreadyTalked).Select(p => p.Player).ToList();
 		var sayings = Card();
 		sayings.Add(CardHeader(t.AlreadyTalked, alreadyTalked.Count));
 		// When the last-summary button is shown it takes one name row, so this card keeps the same
 		// height either way.
-		var sayingsRows = openLastSummary != null ? chips - 1 : chips;
+		var sayingsRows = openLastSummary != null ? sideRows - 1 : sideRows;
 		foreach (var p in alreadyTalked.Take(sayingsRows)) {
 			var row = Row();
 			row.style.height = 28;
@@ -325,22 +325,22 @@ internal static partial class EasyTalkWindow {
 			ask.style.marginBottom = 4;
 			sayings.Add(ask);
 		}
-		var left = plan.Where(p => p.Kind == TalkKind.NoReport).Select(p => p.Player).ToList();
+		var noReport = plan.Where(p => p.Kind == TalkKind.NoReport).Select(p => p.Player).ToList();
 		var silence = plan.Where(p => p.Kind == TalkKind.None).Select(p => p.Player).ToList();
 		// Players without a report come first, then those with nothing to say. The card shows up
-		// to chips of them, and the rest are summed by More.
-		var nothing = left.Concat(silence).ToList();
+		// to sideRows of them, and the rest are summed by More.
+		var nothing = noReport.Concat(silence).ToList();
 		var undecided = Card();
 		undecided.Add(CardHeader(t.NoTalk, nothing.Count));
-		if (left.Count > 0) {
-			var why = Text($"{t.NoReport}: {left.Count}", TinyText, Yellow);
+		if (noReport.Count > 0) {
+			var why = Text($"{t.NoReport}: {noReport.Count}", TinyText, Yellow);
 			why.style.marginBottom = 2;
 			undecided.Add(why);
 		}
-		var how = Text(t.NoTalkHint, TinyText, Muted);
-		how.style.marginBottom = 2;
-		undecided.Add(how);
-		foreach (var p in nothing.Take(chips)) {
+		var hint = Text(t.NoTalkHint, TinyText, Muted);
+		hint.style.marginBottom = 2;
+		undecided.Add(hint);
+		foreach (var p in nothing.Take(sideRows)) {
 			var row = Row();
 			row.style.height = 28;
 			row.style.alignItems = Align.Center;
@@ -350,27 +350,26 @@ internal static partial class EasyTalkWindow {
 			Detailed(row, t, p, TalkKind.None, TalkReaction.None);
 			undecided.Add(row);
 		}
-		if (nothing.Count > chips) undecided.Add(More(t, nothing.Count - chips));
+		if (nothing.Count > sideRows) undecided.Add(More(t, nothing.Count - sideRows));
 		if (nothing.Count == 0) undecided.Add(Empty(t.Nobody, Fainter));
-		var left_ = Column();
-		left_.style.width = SideWidth;
-		left_.style.flexShrink = 0;
-		var side = new List<VisualElement> { grade, sayings, undecided };
+		var sideColumn = Column();
+		sideColumn.style.width = SideWidth;
+		sideColumn.style.flexShrink = 0;
+		var side = new List<VisualElement> { cutoffCard, sayings, undecided };
 		if (squads is { Count: > 0 }) side.Insert(0, SquadCard(t, squads));
-		Stack(left_, TinyText, side);
-		Columns(table, left_);
-		var count = talking;
+		Stack(sideColumn, TinyText, side);
+		Columns(table, sideColumn);
 		// Confirm is disabled while there is nothing to say.
-		var confirm_ = Primary(t.Count(count, t.ConfirmOne, t.ConfirmFew, t.ConfirmMany), confirm, count > 0);
+		var confirmButton = Primary(t.Count(talking, t.ConfirmOne, t.ConfirmFew, t.ConfirmMany), confirm, talking > 0);
 		var foot = Column();
 		// The estimate ranges from count × 0.15 rounded, but at least 1, up to count × 0.4 + 1
 		// rounded up. So 20 talks gives 3 and 9, and 0 talks gives 1 and 1.
-		var how_ = string.Format(t.Duration,
-			Math.Max(1, (int)Math.Round(count * 0.15)),
-			(int)Math.Ceiling(count * 0.4 + 1));
-		Stack(foot, 1, Text(how_, SmallText, Muted),
+		var duration = string.Format(t.Duration,
+			Math.Max(1, (int)Math.Round(talking * 0.15)),
+			(int)Math.Ceiling(talking * 0.4 + 1));
+		Stack(foot, 1, Text(duration, SmallText, Muted),
 			Text(t.LeftOutHint + " · " + t.SwitchHint, TinyText, Faint));
-		Footer(foot, Secondary(t.Cancel, Close), confirm_);
+		Footer(foot, Secondary(t.Cancel, Close), confirmButton);
 	}
 
 	/** The squad card: what they are spoken to about, and why no one of them is. */
